@@ -494,7 +494,7 @@ namespace GraveyardMod
             {
                 if (dtB.Feed(rc.GetBButtonDown(), now, 0.42f)) ToggleReemReady();
                 bool trigR = rc.GetPrimaryInteractionButtonAxis() > 0.55f;
-                if (trigR && !rTrig && reemReady && rs == RS.Idle) ReemStrike();
+                if (trigR && !rTrig && reemReady && rs == RS.Follow) ReemStrike();
                 rTrig = trigR;
             }
         }
