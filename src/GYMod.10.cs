@@ -256,9 +256,9 @@ namespace GraveyardMod
         void Check(string step, bool ok, string seen, int next)
         {
             Dbg(step + (ok ? ": ok" : ": FAIL (" + seen + ")"), ok ? 1 : 2);
-            dbgStep = next; dbgT0 = now;
+            dbgStep = next; dbgT0 = -1f;
         }
-        void Skip(string step, int next) { Dbg(step + ": skipped", 3); dbgStep = next; dbgT0 = now; }
+        void Skip(string step, int next) { Dbg(step + ": skipped", 3); dbgStep = next; dbgT0 = -1f; }
         Rigidbody TestBody(PrimitiveType type, string name, float dist, float size)
         {
             var go = GameObject.CreatePrimitive(type);
@@ -278,6 +278,9 @@ namespace GraveyardMod
                 dbgStep = 0; dbgCube = dbgBall = null;
                 return;
             }
+            // dbgT0 < 0 marks a step's first frame
+            bool first = dbgT0 < 0f;
+            if (first) dbgT0 = now;
             float t = now - dbgT0;
             switch (dbgStep)
             {
@@ -287,7 +290,7 @@ namespace GraveyardMod
                 dbgCube = TestBody(PrimitiveType.Cube, "SelfTestCube", 1.5f, 0.35f);
                 dbgBall = TestBody(PrimitiveType.Sphere, "SelfTestBall", 3f, 0.3f);
                 Dbg("start", 0);
-                dbgStep = 1; dbgT0 = now;
+                dbgStep = 1; dbgT0 = -1f;
                 break;
             case 1:
                 if (!hasTendrils) { Skip("tendril grab", 3); Skip("tendril throw", 4); Skip("fan", 5); break; }
@@ -301,7 +304,7 @@ namespace GraveyardMod
                 Check("tendril throw", tm == TM.Ready, "tm=" + tm, 3);
                 break;
             case 3:
-                if (tm != TM.Fan) ToggleFan();
+                if (first && tm != TM.Fan) ToggleFan();
                 if (t < 0.5f) return;
                 Check("fan on", shieldGO != null && shieldGO.activeSelf, "shield=" + (shieldGO != null), 4);
                 break;
@@ -311,12 +314,12 @@ namespace GraveyardMod
                 Check("fan off", shieldGO == null || !shieldGO.activeSelf, "shield shown", 5);
                 break;
             case 5:
-                if (t == 0f && !amCharging && !amCharged) ToggleAntimatter();
+                if (first && !amCharging && !amCharged) ToggleAntimatter();
                 if (!amCharged && t < 1f) return;
                 Check("antimatter charge", amCharged, "charge=" + amCharge.ToString("F2"), 6);
                 break;
             case 6:
-                if (t == 0f) { Vector3 d = PlayerFwd(); Detonate(dbgBall.worldCenterOfMass - d * 0.3f, d); }
+                if (first) { Vector3 d = PlayerFwd(); Detonate(dbgBall.worldCenterOfMass - d * 0.3f, d); }
                 if (t < 0.2f) return;
                 Check("antimatter detonation", dbgBall.velocity.magnitude > 0.5f || (dbgBall.position - root.position).magnitude > 4f, "ball speed=" + dbgBall.velocity.magnitude.ToString("F2"), 7);
                 break;
@@ -326,7 +329,7 @@ namespace GraveyardMod
                 break;
             case 8:
                 if (!hasReem || rbn == null) { Skip("companion fetch", 9); break; }
-                if (t == 0f)
+                if (first)
                 {
                     ForgetTarget();
                     rTgt = dbgBall; rBrainT = null; rNpc = false; rStart = rPos; reemReady = false;

@@ -149,6 +149,7 @@ namespace Host
                 up.t.rotation = Quaternion.FromToRotation(lo.t.position - s, e - s) * up.t.rotation;
                 lo.t.rotation = Quaternion.FromToRotation(hd.t.position - lo.t.position, h - lo.t.position) * lo.t.rotation;
                 hd.t.position = h;
+                if (rest.TryGetValue(side + "MiddleProximal", out var mid)) hd.t.rotation = Quaternion.FromToRotation(mid.t.position - h, h - e) * hd.t.rotation;
                 var c = side == "Left" ? Rig.controllerRig.leftController : Rig.controllerRig.rightController;
                 float[] curl = { Mathf.Max(c.thumb, c.thumbTouch ? 0.5f : 0f), Mathf.Max(c.index, c.trigger), Mathf.Max(c.middle, c.grip), Mathf.Max(c.ring, c.grip), Mathf.Max(c.ring, c.grip) };
                 Vector3 axis = side == "Left" ? Vector3.forward : Vector3.back;

@@ -4,7 +4,7 @@ using SM = System.Math;
 
 namespace UnityEngine
 {
-    internal static class MathFmt
+    internal static class UnityMathFormat
     {
         internal static string F(float v, string fmt) => v.ToString(string.IsNullOrEmpty(fmt) ? "F2" : fmt, CultureInfo.InvariantCulture);
         internal static int Hash(float a, float b, float c = 0f, float d = 0f) => System.HashCode.Combine(a, b, c, d);
@@ -82,9 +82,9 @@ namespace UnityEngine
 
         public bool Equals(Vector2 o) => x == o.x && y == o.y;
         public override bool Equals(object o) => o is Vector2 v && Equals(v);
-        public override int GetHashCode() => MathFmt.Hash(x, y);
+        public override int GetHashCode() => UnityMathFormat.Hash(x, y);
         public override string ToString() => ToString(null);
-        public string ToString(string format) => "(" + MathFmt.F(x, format) + ", " + MathFmt.F(y, format) + ")";
+        public string ToString(string format) => "(" + UnityMathFormat.F(x, format) + ", " + UnityMathFormat.F(y, format) + ")";
     }
 
     public struct Vector3 : System.IEquatable<Vector3>
@@ -241,9 +241,9 @@ namespace UnityEngine
 
         public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
         public override bool Equals(object o) => o is Vector3 v && Equals(v);
-        public override int GetHashCode() => MathFmt.Hash(x, y, z);
+        public override int GetHashCode() => UnityMathFormat.Hash(x, y, z);
         public override string ToString() => ToString(null);
-        public string ToString(string format) => "(" + MathFmt.F(x, format) + ", " + MathFmt.F(y, format) + ", " + MathFmt.F(z, format) + ")";
+        public string ToString(string format) => "(" + UnityMathFormat.F(x, format) + ", " + UnityMathFormat.F(y, format) + ", " + UnityMathFormat.F(z, format) + ")";
     }
 
     public struct Vector4 : System.IEquatable<Vector4>
@@ -285,9 +285,9 @@ namespace UnityEngine
 
         public bool Equals(Vector4 o) => x == o.x && y == o.y && z == o.z && w == o.w;
         public override bool Equals(object o) => o is Vector4 v && Equals(v);
-        public override int GetHashCode() => MathFmt.Hash(x, y, z, w);
+        public override int GetHashCode() => UnityMathFormat.Hash(x, y, z, w);
         public override string ToString() => ToString(null);
-        public string ToString(string format) => "(" + MathFmt.F(x, format) + ", " + MathFmt.F(y, format) + ", " + MathFmt.F(z, format) + ", " + MathFmt.F(w, format) + ")";
+        public string ToString(string format) => "(" + UnityMathFormat.F(x, format) + ", " + UnityMathFormat.F(y, format) + ", " + UnityMathFormat.F(z, format) + ", " + UnityMathFormat.F(w, format) + ")";
     }
 
     public struct Quaternion : System.IEquatable<Quaternion>
@@ -475,9 +475,9 @@ namespace UnityEngine
 
         public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
         public override bool Equals(object o) => o is Quaternion q && Equals(q);
-        public override int GetHashCode() => MathFmt.Hash(x, y, z, w);
+        public override int GetHashCode() => UnityMathFormat.Hash(x, y, z, w);
         public override string ToString() => ToString("F5");
-        public string ToString(string format) => "(" + MathFmt.F(x, format) + ", " + MathFmt.F(y, format) + ", " + MathFmt.F(z, format) + ", " + MathFmt.F(w, format) + ")";
+        public string ToString(string format) => "(" + UnityMathFormat.F(x, format) + ", " + UnityMathFormat.F(y, format) + ", " + UnityMathFormat.F(z, format) + ", " + UnityMathFormat.F(w, format) + ")";
     }
 
     public struct Matrix4x4 : System.IEquatable<Matrix4x4>
@@ -656,7 +656,7 @@ namespace UnityEngine
         public string ToString(string format)
         {
             var sb = new System.Text.StringBuilder();
-            for (int r = 0; r < 4; r++) sb.Append(MathFmt.F(this[r, 0], format)).Append('\t').Append(MathFmt.F(this[r, 1], format)).Append('\t').Append(MathFmt.F(this[r, 2], format)).Append('\t').Append(MathFmt.F(this[r, 3], format)).Append('\n');
+            for (int r = 0; r < 4; r++) sb.Append(UnityMathFormat.F(this[r, 0], format)).Append('\t').Append(UnityMathFormat.F(this[r, 1], format)).Append('\t').Append(UnityMathFormat.F(this[r, 2], format)).Append('\t').Append(UnityMathFormat.F(this[r, 3], format)).Append('\n');
             return sb.ToString();
         }
     }
@@ -846,9 +846,9 @@ namespace UnityEngine
 
         public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
         public override bool Equals(object o) => o is Color c && Equals(c);
-        public override int GetHashCode() => MathFmt.Hash(r, g, b, a);
+        public override int GetHashCode() => UnityMathFormat.Hash(r, g, b, a);
         public override string ToString() => ToString("F3");
-        public string ToString(string format) => "RGBA(" + MathFmt.F(r, format) + ", " + MathFmt.F(g, format) + ", " + MathFmt.F(b, format) + ", " + MathFmt.F(a, format) + ")";
+        public string ToString(string format) => "RGBA(" + UnityMathFormat.F(r, format) + ", " + UnityMathFormat.F(g, format) + ", " + UnityMathFormat.F(b, format) + ", " + UnityMathFormat.F(a, format) + ")";
     }
 
     public struct Color32 : System.IEquatable<Color32>
@@ -905,8 +905,8 @@ namespace UnityEngine
         public static bool operator !=(Rect a, Rect b) => !(a == b);
         public bool Equals(Rect o) => this == o;
         public override bool Equals(object o) => o is Rect r && Equals(r);
-        public override int GetHashCode() => MathFmt.Hash(m_x, m_y, m_w, m_h);
-        public override string ToString() => "(x:" + MathFmt.F(m_x, "F2") + ", y:" + MathFmt.F(m_y, "F2") + ", width:" + MathFmt.F(m_w, "F2") + ", height:" + MathFmt.F(m_h, "F2") + ")";
+        public override int GetHashCode() => UnityMathFormat.Hash(m_x, m_y, m_w, m_h);
+        public override string ToString() => "(x:" + UnityMathFormat.F(m_x, "F2") + ", y:" + UnityMathFormat.F(m_y, "F2") + ", width:" + UnityMathFormat.F(m_w, "F2") + ", height:" + UnityMathFormat.F(m_h, "F2") + ")";
     }
 
     public struct Bounds : System.IEquatable<Bounds>

@@ -343,7 +343,7 @@ namespace UnityEngine
 
         // Separation of A and B (negative: penetration depth), the normal from B towards A and a
         // contact point on B's surface.
-        internal static float Contact(PhysicsShape A, PhysicsShape B, out Vector3 n, out Vector3 point)
+        internal static float Contact(PhysicsShape A, PhysicsShape B, out Vector3 n, out Vector3 point, bool wantPoint = true)
         {
             if (!A.box && !B.box)
             {
@@ -359,7 +359,7 @@ namespace UnityEngine
                 float s = RoundBox(B, A, out var nb, out _, out var core);
                 n = -nb; point = core - nb * B.r; return s;
             }
-            return BoxBox(A, B, out n, out point);
+            return BoxBox(A, B, out n, out point, wantPoint);
         }
         static Vector3 Fallback(Vector3 d) => d.sqrMagnitude > 1e-12f ? d.normalized : Vector3.up;
         static void SegSeg(Vector3 p1, Vector3 q1, Vector3 p2, Vector3 q2, out Vector3 c1, out Vector3 c2)
@@ -404,7 +404,7 @@ namespace UnityEngine
             return len - R.r;
         }
         // Separating axis test over the 15 axes; face axes are preferred over edge axes when close.
-        static float BoxBox(PhysicsShape A, PhysicsShape B, out Vector3 n, out Vector3 point)
+        static float BoxBox(PhysicsShape A, PhysicsShape B, out Vector3 n, out Vector3 point, bool wantPoint)
         {
             Vector3 t = A.c - B.c; float bestScore = float.MaxValue, best = 0f, sepMax = float.NegativeInfinity;
             Vector3 bestN = Vector3.up, sepN = Vector3.up;
@@ -422,7 +422,7 @@ namespace UnityEngine
                 if (score < bestScore) { bestScore = score; best = ov; bestN = dir; }
             }
             Vector3 q = B.Closest(A.c);
-            for (int i = 0; i < 6; i++) q = B.Closest(A.Closest(q));
+            if (wantPoint) for (int i = 0; i < 6; i++) q = B.Closest(A.Closest(q));
             point = q;
             if (sepMax > 0f) { n = sepN; return sepMax; }
             n = bestN; return -best;
@@ -494,7 +494,32 @@ namespace UnityEngine
             => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
         // ---- the step ----
-        sealed class Entry { public Collider col; public Rigidbody body; public bool Dyn => !(body is null) && !body.isKinematic; }
+        // A collider taking part in the step; its shape and box are cached until a push moves it.
+        sealed class Entry
+        {
+            public Collider col; public Rigidbody body; public bool stale = true; PhysicsShape shape; public Vector3 lo, hi;
+            public bool Dyn => !(body is null) && !body.isKinematic;
+            public PhysicsShape Shape()
+            {
+                if (stale) { shape = col.GetShape(); shape?.Aabb(out lo, out hi); stale = false; }
+                return shape;
+            }
+        }
+        static bool Near(Entry A, Entry B, float slop)
+        {
+            if (A.Shape() == null || B.Shape() == null) return false;
+            for (int i = 0; i < 3; i++) if (A.lo[i] > B.hi[i] + slop || B.lo[i] > A.hi[i] + slop) return false;
+            return true;
+        }
+        // Candidate pairs whose boxes overlap along x (sweep over the sorted box starts).
+        static List<(Entry, Entry)> Pairs(List<Entry> entries, float slop)
+        {
+            var live = entries.Where(e => e.Shape() != null).OrderBy(e => e.lo.x).ToList();
+            var pairs = new List<(Entry, Entry)>();
+            for (int i = 0; i < live.Count; i++)
+                for (int k = i + 1; k < live.Count && live[k].lo.x <= live[i].hi.x + slop; k++) pairs.Add((live[i], live[k]));
+            return pairs;
+        }
 
         static int Depth(Component c) { int d = 0; for (var t = c.transform.parent; !(t is null); t = t.parent) d++; return d; }
         static Vector3 AngularVelocity(Quaternion q0, Quaternion q1, float dt)
@@ -526,12 +551,6 @@ namespace UnityEngine
                 if ((ReferenceEquals(jb, a) && ReferenceEquals(cb, b)) || (ReferenceEquals(jb, b) && ReferenceEquals(cb, a))) return true;
             }
             return false;
-        }
-        static bool Near(PhysicsShape A, PhysicsShape B, float slop)
-        {
-            A.Aabb(out var alo, out var ahi); B.Aabb(out var blo, out var bhi);
-            for (int i = 0; i < 3; i++) if (alo[i] > bhi[i] + slop || blo[i] > ahi[i] + slop) return false;
-            return true;
         }
 
         public static void Simulate(float dt)
@@ -588,40 +607,54 @@ namespace UnityEngine
                 entries.Add(new Entry { col = c, body = rb });
             }
             var ground = new Dictionary<Rigidbody, (Vector3 n, Vector3 v)>(ReferenceEqualityComparer.Instance);
-            for (int it = 0; it < 4; it++)
-                for (int i = 0; i < entries.Count; i++)
+            // Pushing a body moves its whole subtree, so every collider below it goes stale.
+            var below = new Dictionary<Rigidbody, List<Entry>>(ReferenceEqualityComparer.Instance);
+            foreach (var e in entries)
+                for (var t = e.col.transform; !(t is null); t = t.parent)
                 {
-                    var A = entries[i]; if (!A.Dyn) continue;
-                    for (int k = 0; k < entries.Count; k++)
+                    var rb = t.gameObject.GetComponent<Rigidbody>();
+                    if (rb is null) continue;
+                    if (!below.TryGetValue(rb, out var l)) below[rb] = l = new List<Entry>();
+                    l.Add(e);
+                }
+            void Push(Rigidbody rb, Vector3 delta)
+            {
+                rb.transform.position += delta;
+                if (below.TryGetValue(rb, out var l)) foreach (var e in l) e.stale = true;
+            }
+            bool pushed = true;
+            for (int it = 0; it < 4 && pushed; it++)
+            {
+                pushed = false;
+                foreach (var (P, Q) in Pairs(entries, 0.05f))
+                {
+                    if (!P.Dyn && !Q.Dyn) continue;
+                    var (A, B) = P.Dyn ? (P, Q) : (Q, P);
+                    if (ReferenceEquals(A.body, B.body) || !Near(A, B, 0f)) continue;
+                    if (ignored.Contains(Key(A.col, B.col)) || Linked(A.body, B.body, joints)) continue;
+                    float sep = PhysicsShape.Contact(A.Shape(), B.Shape(), out var n, out _, false);
+                    if (sep >= -1e-5f) continue;
+                    Rigidbody ba = A.body, bb = B.body; pushed = true;
+                    if (!B.Dyn)
                     {
-                        var B = entries[k];
-                        if (k == i || ReferenceEquals(A.body, B.body) || (B.Dyn && k < i)) continue;
-                        if (ignored.Contains(Key(A.col, B.col)) || Linked(A.body, B.body, joints)) continue;
-                        PhysicsShape sa = A.col.GetShape(), sb = B.col.GetShape();
-                        if (sa == null || sb == null || !Near(sa, sb, 0f)) continue;
-                        float sep = PhysicsShape.Contact(sa, sb, out var n, out _);
-                        if (sep >= 0f) continue;
-                        Rigidbody ba = A.body, bb = B.body;
-                        if (!B.Dyn)
-                        {
-                            ba.transform.position += n * -sep;
-                            Vector3 vo = bb is null ? Vector3.zero : bb.velocity;
-                            float vn = Vector3.Dot(ba.velocity - vo, n);
-                            if (vn < 0f) ba.velocity -= n * vn;
-                            if (n.y > 0.7f) ground[ba] = (n, vo);
-                        }
-                        else
-                        {
-                            float wa = 1f / ba.mass, wb = 1f / bb.mass, ws = wa + wb;
-                            ba.transform.position += n * (-sep * wa / ws);
-                            bb.transform.position -= n * (-sep * wb / ws);
-                            float vn = Vector3.Dot(ba.velocity - bb.velocity, n);
-                            if (vn < 0f) { float jn = -vn / ws; ba.velocity += n * (jn * wa); bb.velocity -= n * (jn * wb); }
-                            if (n.y > 0.7f) ground[ba] = (n, bb.velocity);
-                            else if (n.y < -0.7f) ground[bb] = (-n, ba.velocity);
-                        }
+                        Push(ba, n * -sep);
+                        Vector3 vo = bb is null ? Vector3.zero : bb.velocity;
+                        float vn = Vector3.Dot(ba.velocity - vo, n);
+                        if (vn < 0f) ba.velocity -= n * vn;
+                        if (n.y > 0.7f) ground[ba] = (n, vo);
+                    }
+                    else
+                    {
+                        float wa = 1f / ba.mass, wb = 1f / bb.mass, ws = wa + wb;
+                        Push(ba, n * (-sep * wa / ws));
+                        Push(bb, n * (sep * wb / ws));
+                        float vn = Vector3.Dot(ba.velocity - bb.velocity, n);
+                        if (vn < 0f) { float jn = -vn / ws; ba.velocity += n * (jn * wa); bb.velocity -= n * (jn * wb); }
+                        if (n.y > 0.7f) ground[ba] = (n, bb.velocity);
+                        else if (n.y < -0.7f) ground[bb] = (-n, ba.velocity);
                     }
                 }
+            }
             foreach (var g in ground)
             {
                 var b = g.Key; var (n, vo) = g.Value;
@@ -636,17 +669,13 @@ namespace UnityEngine
             // (4) contact events: a pair that touches now but did not last step, for a moving body.
             var now = new HashSet<(IntPtr, IntPtr)>();
             var fire = new List<(Entry self, Entry other, Vector3 rel, Vector3 point, Vector3 normal, float sep)>();
-            foreach (var A in entries)
-            {
-                if (A.body is null) continue;
-                PhysicsShape sa = A.col.GetShape(); if (sa == null) continue;
-                foreach (var B in entries)
+            foreach (var (P, Q) in Pairs(entries, TouchSlop))
+                for (int side = 0; side < 2; side++)
                 {
-                    if (ReferenceEquals(A, B) || ReferenceEquals(A.body, B.body)) continue;
+                    var (A, B) = side == 0 ? (P, Q) : (Q, P);
+                    if (A.body is null || ReferenceEquals(A.body, B.body) || !Near(A, B, TouchSlop)) continue;
                     if (ignored.Contains(Key(A.col, B.col)) || Linked(A.body, B.body, joints)) continue;
-                    PhysicsShape sb = B.col.GetShape();
-                    if (sb == null || !Near(sa, sb, TouchSlop)) continue;
-                    float sep = PhysicsShape.Contact(sa, sb, out var n, out var pt);
+                    float sep = PhysicsShape.Contact(A.Shape(), B.Shape(), out var n, out var pt);
                     if (sep > TouchSlop) continue;
                     var key = (A.col.Pointer, B.col.Pointer);
                     now.Add(key);
@@ -656,7 +685,6 @@ namespace UnityEngine
                     Vector3 vb = B.body is null ? Vector3.zero : pre.TryGetValue(B.body, out var v2) ? v2 : B.body.velocity;
                     fire.Add((A, B, va - vb, pt, n, sep));
                 }
-            }
             touching = now;
             foreach (var f in fire)
             {
