@@ -212,7 +212,7 @@ namespace Host
             pm.muscles = new[]
             {
                 Part("Pelvis", 1f, 20f, g => g.AddComponent<SphereCollider>().radius = 0.18f),
-                Part("Chest", 1.4f, 15f, g => g.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.45f, 0.25f)),
+                Part("Chest", 1.4f, 15f, g => g.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.4f, 0.25f)),
                 Part("Head", 1.75f, 5f, g => g.AddComponent<SphereCollider>().radius = 0.12f),
             };
             return go;
