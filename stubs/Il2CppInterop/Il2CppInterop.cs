@@ -45,13 +45,11 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : class
     {
         public Il2CppReferenceArray(T[] a) : base(a) { }
-        public Il2CppReferenceArray(long n) : base(new T[n]) { }
         public static implicit operator Il2CppReferenceArray<T>(T[] a) => a == null ? null : new Il2CppReferenceArray<T>(a);
     }
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : struct
     {
         public Il2CppStructArray(T[] a) : base(a) { }
-        public Il2CppStructArray(long n) : base(new T[n]) { }
         public static implicit operator Il2CppStructArray<T>(T[] a) => a == null ? null : new Il2CppStructArray<T>(a);
     }
 }
@@ -75,12 +73,12 @@ namespace Il2CppInterop.Runtime.Injection
 
 namespace Il2CppInterop.Runtime
 {
-    // Namespace imported by the mod; holds the runtime's class-pointer lookup.
-    public static class Il2CppClassPointerStore<T> { public static readonly IntPtr NativeClassPtr = InteropTypes.Il2CppObjectBase.NewPointer(); }
+    // Namespace imported by the mod.
+    public static class Il2CppClassPointerStore<T> { }
 }
 namespace Il2CppInterop.Runtime.InteropTypes.Fields
 {
-    public sealed class Il2CppValueField<T> where T : unmanaged { public T Value { get; set; } }
+    public sealed class Il2CppValueField<T> where T : unmanaged { }
 }
 namespace Il2CppInterop.Runtime.Runtime
 {

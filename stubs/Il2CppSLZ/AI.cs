@@ -14,13 +14,11 @@ namespace Il2CppSLZ.Marrow.AI
         public bool isDead;
         public PuppetMaster puppetMaster;
         public AIBehaviour behaviour;
-        internal int deaths;
 
         // The game's death handling: the puppet goes limp.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnDeath()
         {
-            deaths++;
             if (puppetMaster != null) puppetMaster.SetMuscleWeightsRecursive(0, 0f, 0f, 1f, 0f);
         }
     }
@@ -55,7 +53,7 @@ namespace Il2CppSLZ.Marrow.AI
 
 namespace Il2CppSLZ.Marrow.PuppetMasta
 {
-    public class MuscleProps { public float muscleWeight = 1f, pinWeight = 1f, mappingWeight = 1f, muscleDamper = 1f; }
+    public class MuscleProps { public float muscleWeight = 1f, pinWeight = 1f, muscleDamper = 1f; }
 
     // One body part: a dynamic Rigidbody on `transform`; restLocal is its rest position in the NPC root's local space.
     public class Muscle
@@ -78,7 +76,7 @@ namespace Il2CppSLZ.Marrow.PuppetMasta
             {
                 var m = muscles[i]; if (m == null) continue;
                 var p = m.props ??= new MuscleProps();
-                p.muscleWeight = muscleWeight; p.pinWeight = pinWeight; p.mappingWeight = mappingWeight; p.muscleDamper = muscleDamper;
+                p.muscleWeight = muscleWeight; p.pinWeight = pinWeight; p.muscleDamper = muscleDamper;
             }
         }
 

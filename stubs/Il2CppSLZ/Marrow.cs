@@ -61,7 +61,6 @@ namespace Il2CppSLZ.Marrow
         public ControllerRig controllerRig;
         public Health health;
         public RemapRig remapHeptaRig;
-        internal int lateUpdates, swaps;
 
         // Barcode → builder of a new avatar GameObject carrying an Avatar component (registered by the host).
         internal static readonly Dictionary<string, Func<GameObject>> AvatarCrates = new Dictionary<string, Func<GameObject>>();
@@ -77,14 +76,14 @@ namespace Il2CppSLZ.Marrow
             go.transform.SetParent(transform, false);
             go.transform.localPosition = Vector3.zero;
             go.transform.localRotation = Quaternion.identity;
-            avatar = av; swaps++;
+            avatar = av;
             av.ComputeBaseStats();
             callback?.Invoke(true);
         }
 
         // The game's late update of the rig.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void LateUpdate() { lateUpdates++; }
+        public void LateUpdate() { }
 
         // Clears the static state of these stand-ins (AvatarCrates stays: the host registers again).
         internal static void Reset() { Il2CppSLZ.Bonelab.SceneBootstrapper_Bonelab.Reset(); }
@@ -97,7 +96,6 @@ namespace Il2CppSLZ.VRMK
     {
         public float _strengthUpper, _strengthGrip;
         internal float baseHeight = 1.76f, baseMass = 75f;
-        internal int computeCalls;
 
         // Recomputes (never accumulates) the strength stats from the avatar's base values.
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -106,7 +104,6 @@ namespace Il2CppSLZ.VRMK
             float h = baseHeight / 1.76f;
             _strengthUpper = baseMass * 4f * h;
             _strengthGrip = baseMass * 2.5f * (float)Math.Sqrt(Math.Max(0f, h));
-            computeCalls++;
         }
     }
 }
@@ -122,7 +119,6 @@ namespace Il2CppSLZ.Marrow.Warehouse
     {
         public string ID;
         public Barcode(string id) { ID = id; }
-        public override string ToString() => ID;
     }
     public class LevelCrateReference
     {

@@ -10,13 +10,12 @@ namespace Il2CppSLZ.Bonelab
         public LevelCrateReference VoidG114CrateRef = new LevelCrateReference("Game.Level.VoidG114");
         public LevelCrateReference MenuHollowCrateRef = new LevelCrateReference("Game.Level.MenuHollow");
         internal static string LoadedLevel;
-        internal static int starts;
 
         // Boots the game: loads the level of VoidG114CrateRef (recorded in LoadedLevel).
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Start() { starts++; LoadedLevel = VoidG114CrateRef?.Barcode?.ID; }
+        public void Start() { LoadedLevel = VoidG114CrateRef?.Barcode?.ID; }
 
-        internal static void Reset() { LoadedLevel = null; starts = 0; }
+        internal static void Reset() { LoadedLevel = null; }
     }
 }
 

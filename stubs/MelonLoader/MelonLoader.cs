@@ -9,13 +9,12 @@ namespace MelonLoader
     [AttributeUsage(AttributeTargets.Assembly)]
     public sealed class MelonInfoAttribute : Attribute
     {
-        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
-        { SystemType = type; Name = name; Version = version; Author = author; DownloadLink = downloadLink; }
+        public MelonInfoAttribute(Type type, string name, string version, string author)
+        { SystemType = type; Name = name; Version = version; Author = author; }
         public Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
         public string Author { get; }
-        public string DownloadLink { get; }
     }
 
     public static class MelonLogger
@@ -25,7 +24,6 @@ namespace MelonLoader
         static readonly object gate = new object();
 
         internal static void ClearLines() { lock (gate) Lines.Clear(); }
-        internal static string[] Snapshot() { lock (gate) return Lines.ToArray(); }
 
         internal static void Write(string name, string marker, string text)
         {
@@ -38,22 +36,16 @@ namespace MelonLoader
         }
 
         public static void Msg(string txt) => Write(CurrentName, "", txt);
-        public static void Msg(object obj) => Write(CurrentName, "", obj?.ToString());
         public static void Warning(string txt) => Write(CurrentName, "[Warning] ", txt);
-        public static void Warning(object obj) => Write(CurrentName, "[Warning] ", obj?.ToString());
         public static void Error(string txt) => Write(CurrentName, "[Error] ", txt);
-        public static void Error(object obj) => Write(CurrentName, "[Error] ", obj?.ToString());
 
         public class Instance
         {
             public Instance(string name) { Name = name ?? "MelonLoader"; }
             public string Name { get; }
             public void Msg(string txt) => Write(Name, "", txt);
-            public void Msg(object obj) => Write(Name, "", obj?.ToString());
             public void Warning(string txt) => Write(Name, "[Warning] ", txt);
-            public void Warning(object obj) => Write(Name, "[Warning] ", obj?.ToString());
             public void Error(string txt) => Write(Name, "[Error] ", txt);
-            public void Error(object obj) => Write(Name, "[Error] ", obj?.ToString());
         }
     }
 
@@ -65,7 +57,6 @@ namespace MelonLoader
         public virtual void OnFixedUpdate() { }
         public MelonLogger.Instance LoggerInstance { get; internal set; }
         public HarmonyLib.Harmony HarmonyInstance { get; internal set; }
-        public MelonInfoAttribute Info { get; internal set; }
     }
 
     // The loader's start-up: what the host and the tests call to bring the mod up.
@@ -86,7 +77,6 @@ namespace MelonLoader
             if (!MelonPreferences.Loaded) MelonPreferences.Load();
             log.Msg("Loading mod " + info.Name + " v" + info.Version + " by " + info.Author);
             var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
-            mod.Info = info;
             mod.LoggerInstance = new MelonLogger.Instance(info.Name);
             MelonLogger.CurrentName = info.Name;
             mod.HarmonyInstance = new HarmonyLib.Harmony(info.Author + "." + info.Name);

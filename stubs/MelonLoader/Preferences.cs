@@ -66,10 +66,9 @@ namespace MelonLoader
         internal T value;
         readonly MelonPreferences_Category category;
         readonly string comment;
-        internal MelonPreferences_Entry(MelonPreferences_Category cat, string identifier, T def, string comment) { category = cat; Identifier = identifier; DefaultValue = def; value = def; this.comment = comment; }
+        internal MelonPreferences_Entry(MelonPreferences_Category cat, string identifier, T def, string comment) { category = cat; Identifier = identifier; value = def; this.comment = comment; }
         public string Identifier { get; }
-        public T DefaultValue { get; }
-        public T Value { get => value; set { this.value = value; Write(); } }
+        public T Value { get => value; }
 
         internal void Write()
         {

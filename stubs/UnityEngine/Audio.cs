@@ -11,23 +11,19 @@ namespace UnityEngine
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public int frequency { get; private set; }
         public int samples { get; private set; }
-        public int channels { get; private set; }
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             if (lengthSamples < 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("AudioClip.Create: bad length, channels or frequency");
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+            return new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
         }
     }
 
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public class AudioSource : Behaviour
     {
         // Every Play of a source that can be heard, for the host's "show sounds".
-        internal readonly record struct PlayEntry(string Clip, float Volume, float Pitch, float At)
-        {
-            public override string ToString() => $"{At,8:0.00}s  {Clip}  vol {Volume:0.00}  pitch {Pitch:0.00}";
-        }
+        internal readonly record struct PlayEntry(string Clip);
         internal static readonly List<PlayEntry> Played = new List<PlayEntry>();
         internal static void Reset() => Played.Clear();
 
@@ -42,7 +38,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch
         {
-            get => pitchV;
             set { pos0 = Position(); t0 = Time.time; pitchV = value; }
         }
         public bool loop { get; set; }
@@ -53,7 +48,6 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public float dopplerLevel { get; set; } = 1f;
         public float spread { get; set; }
-        public bool mute { get; set; }
 
         float Position() => playing ? pos0 + (Time.time - t0) * Math.Abs(pitchV) : pos0;
         // A disabled or inactive source, or one without a clip, does not play (the engine only warns).
@@ -61,54 +55,28 @@ namespace UnityEngine
         {
             if (clipRef == null || !isActiveAndEnabled) return;
             playing = true; pos0 = 0f; t0 = Time.time;
-            Played.Add(new PlayEntry(clipRef.name, volume, pitchV, Time.time));
+            Played.Add(new PlayEntry(clipRef.name));
         }
         public void Stop() { playing = false; pos0 = 0f; }
         public bool isPlaying => playing && clipRef != null && isActiveAndEnabled && (loop || Position() < clipRef.length);
-        public float time
-        {
-            get
-            {
-                float p = Position(), len = clipRef != null ? clipRef.length : 0f;
-                if (len <= 0f) return 0f;
-                return loop ? p % len : Math.Min(p, len);
-            }
-            set { pos0 = Math.Max(0f, value); t0 = Time.time; }
-        }
     }
 
     public struct AnimatorStateInfo
     {
-        internal string stateName;
         public float normalizedTime { get; internal set; }
-        public float length { get; internal set; }
-        public float speed { get; internal set; }
-        public bool loop { get; internal set; }
-        public bool IsName(string name) => stateName == name;
     }
 
     public class Animator : Behaviour
     {
         // Placeholder content sets the length of the (single) state; the state runs from the time the
-        // animator was added or last played.
+        // animator was added.
         internal float stateLength = 1f;
-        internal string stateName = "Default";
-        float norm0, t0, speedV = 1f;
-        public float speed
-        {
-            get => speedV;
-            set { norm0 = Normalized(); t0 = Time.time; speedV = value; }
-        }
-        float Normalized() => norm0 + (Time.time - t0) * speedV / (stateLength > 0f ? stateLength : 1f);
+        float norm0, t0;
+        float Normalized() => norm0 + (Time.time - t0) / (stateLength > 0f ? stateLength : 1f);
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo
         {
-            stateName = stateName, normalizedTime = Normalized(), length = stateLength, speed = speedV, loop = true
+            normalizedTime = Normalized()
         };
-        public void Play(string stateName, int layer = -1, float normalizedTime = 0f)
-        {
-            if (!string.IsNullOrEmpty(stateName)) this.stateName = stateName;
-            norm0 = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime; t0 = Time.time;
-        }
         internal override void OnAdded() { norm0 = 0f; t0 = Time.time; }
         internal override void OnCloned() { norm0 = 0f; t0 = Time.time; }
     }

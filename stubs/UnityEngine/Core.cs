@@ -28,7 +28,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
         public override bool Equals(object o) => o is Object ob ? this == ob : o == null && destroyed;
         public override int GetHashCode() => Pointer.GetHashCode();
 
@@ -80,14 +79,13 @@ namespace UnityEngine
         }
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cube, Quad }
 
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool keep;
         bool active = true;
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name; Register(this);
@@ -95,7 +93,6 @@ namespace UnityEngine
             components.Add(t); Register(t);
         }
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => active;
@@ -118,8 +115,6 @@ namespace UnityEngine
         }
         public T GetComponent<T>() { foreach (var c in components) if (c is T x && !c.destroyed) return x; return default; }
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
-        public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -161,14 +156,12 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag => gameObject.tag;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInParent<T>()
         {
             for (var t = transform; t != null; t = t.parent) { var c = t.gameObject.GetComponent<T>(); if (c != null) return c; }
             return default;
         }
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
@@ -214,7 +207,7 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Transform parent { get => par; set => SetParent(value, true); }
+        public Transform parent { get => par; }
         public Transform root { get { var t = this; while (t.par != null) t = t.par; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
@@ -239,10 +232,8 @@ namespace UnityEngine
             get => par == null ? localRotation : par.rotation * localRotation;
             set => localRotation = par == null ? value : Quaternion.Inverse(par.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => par == null ? localScale : Vector3.Scale(par.lossyScale, localScale);
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 forward { get => rotation * Vector3.forward; }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
@@ -286,8 +277,6 @@ namespace UnityEngine
             return t;
         }
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.par) if (t == p) return true; return false; }
-        public void LookAt(Vector3 worldPosition) { var d = worldPosition - position; if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d); }
-        public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
     }
 
     public static class Time
@@ -297,25 +286,20 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 1f / 60f;
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledTime { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        internal static void Reset() { time = 0f; unscaledTime = 0f; frameCount = 0; deltaTime = unscaledDeltaTime = fixedDeltaTime = 1f / 60f; timeScale = 1f; }
+        internal static void Reset() { time = 0f; unscaledTime = 0f; frameCount = 0; deltaTime = unscaledDeltaTime = fixedDeltaTime = 1f / 60f; }
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene { public string name { get; internal set; } public bool isLoaded => true; }
     public static class SceneManager
     {
-        static Scene active = new Scene { name = "Boot" };
-        public static Scene GetActiveScene() => active;
         // A level load: every root object not kept by DontDestroyOnLoad goes at once.
         internal static void LoadLevel(string name)
         {
             foreach (var go in Object.live.OfType<GameObject>().Where(g => !g.destroyed && g.transform.parent == null && !g.keep).ToList()) Object.DestroyNow(go);
             Object.live.RemoveAll(o => o.destroyed);
-            active = new Scene { name = name };
         }
     }
 }

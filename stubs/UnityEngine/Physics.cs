@@ -8,10 +8,9 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum ForceMode { Force, Acceleration, VelocityChange }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
     public enum RotationDriveMode { XYAndZ, Slerp }
-    public enum ConfigurableJointMotion { Locked, Limited, Free }
 
     public class Rigidbody : Component
     {
@@ -19,7 +18,6 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public float mass { get => _mass; set => _mass = MathF.Max(value, 1e-7f); }
-        public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
         public float maxAngularVelocity { get; set; } = 7f;
         public bool useGravity { get; set; } = true;
@@ -39,22 +37,7 @@ namespace UnityEngine
             {
                 case ForceMode.Force: velocity += f * (dt / mass); break;
                 case ForceMode.Acceleration: velocity += f * dt; break;
-                case ForceMode.Impulse: velocity += f / mass; break;
                 default: velocity += f; break;
-            }
-        }
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        // Shortcut: the inertia about every axis is taken as the mass (a unit radius of gyration).
-        public void AddTorque(Vector3 t, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            float dt = Time.fixedDeltaTime;
-            switch (mode)
-            {
-                case ForceMode.Force: angularVelocity += t * (dt / mass); break;
-                case ForceMode.Acceleration: angularVelocity += t * dt; break;
-                case ForceMode.Impulse: angularVelocity += t / mass; break;
-                default: angularVelocity += t; break;
             }
         }
         // A kinematic body moves there during the next step; a dynamic one is placed at once.
@@ -66,7 +49,6 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Bounds bounds
@@ -79,9 +61,8 @@ namespace UnityEngine
                 return new Bounds((lo + hi) * 0.5f, hi - lo);
             }
         }
-        public Vector3 ClosestPoint(Vector3 p) { var s = GetShape(); return s == null ? p : s.Closest(p); }
         internal virtual PhysicsShape GetShape() => null;
-        internal bool PhysLive => !destroyed && enabled && gameObject != null && !gameObject.destroyed && gameObject.activeInHierarchy;
+        internal bool PhysLive => !destroyed && gameObject != null && !gameObject.destroyed && gameObject.activeInHierarchy;
     }
 
     public class SphereCollider : Collider
@@ -92,23 +73,6 @@ namespace UnityEngine
         {
             Vector3 s = transform.lossyScale, c = transform.TransformPoint(center);
             return PhysicsShape.Round(c, c, radius * MathF.Max(MathF.Abs(s.x), MathF.Max(MathF.Abs(s.y), MathF.Abs(s.z))));
-        }
-    }
-
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
-        internal override PhysicsShape GetShape()
-        {
-            Vector3 s = transform.lossyScale, c = transform.TransformPoint(center);
-            int k = direction < 0 || direction > 2 ? 1 : direction;
-            float along = MathF.Abs(s[k]), across = MathF.Max(MathF.Abs(s[(k + 1) % 3]), MathF.Abs(s[(k + 2) % 3]));
-            float r = radius * across, half = MathF.Max(height * along * 0.5f - r, 0f);
-            Vector3 ax = transform.rotation * (k == 0 ? Vector3.right : k == 1 ? Vector3.up : Vector3.forward);
-            return PhysicsShape.Round(c - ax * half, c + ax * half, r);
         }
     }
 
@@ -138,29 +102,20 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; internal set; }
         public Rigidbody rigidbody => collider is null ? null : collider.attachedRigidbody;
-        public Transform transform { get { if (collider is null) return null; var rb = rigidbody; return rb != null ? rb.transform : collider.transform; } }
     }
 
     public struct ContactPoint
     {
         public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
-        public float separation { get; internal set; }
-        public Collider thisCollider { get; internal set; }
-        public Collider otherCollider { get; internal set; }
     }
 
     public class Collision
     {
         internal ContactPoint[] points = new ContactPoint[0];
         public Collider collider { get; internal set; }
-        public Rigidbody rigidbody => collider is null ? null : collider.attachedRigidbody;
-        public GameObject gameObject => collider is null ? null : collider.gameObject;
-        public Transform transform { get { var rb = rigidbody; return rb != null ? rb.transform : collider?.transform; } }
         public Vector3 relativeVelocity { get; internal set; }
         public int contactCount => points.Length;
         public ContactPoint GetContact(int i) => points[i];
-        public Il2CppStructArray<ContactPoint> contacts => (ContactPoint[])points.Clone();
     }
 
     public struct JointDrive
@@ -178,8 +133,6 @@ namespace UnityEngine
         public Vector3 anchor { get => _anchor; set { _anchor = value; autoDone = false; } }
         public Vector3 connectedAnchor { get => _canchor; set { _canchor = value; autoDone = true; } }
         public bool autoConfigureConnectedAnchor { get => _auto; set { _auto = value; autoDone = false; } }
-        public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
         internal bool PhysLive => !destroyed && gameObject != null && !gameObject.destroyed && gameObject.activeInHierarchy;
     }
 
@@ -193,16 +146,6 @@ namespace UnityEngine
         public JointDrive angularXDrive { get; set; } = Free;
         public JointDrive angularYZDrive { get; set; } = Free;
         public RotationDriveMode rotationDriveMode { get; set; }
-        public Vector3 targetPosition { get; set; }
-        public Vector3 targetVelocity { get; set; }
-        public Quaternion targetRotation { get; set; } = Quaternion.identity;
-        public Vector3 targetAngularVelocity { get; set; }
-        public ConfigurableJointMotion xMotion { get; set; } = ConfigurableJointMotion.Free;
-        public ConfigurableJointMotion yMotion { get; set; } = ConfigurableJointMotion.Free;
-        public ConfigurableJointMotion zMotion { get; set; } = ConfigurableJointMotion.Free;
-        public ConfigurableJointMotion angularXMotion { get; set; } = ConfigurableJointMotion.Free;
-        public ConfigurableJointMotion angularYMotion { get; set; } = ConfigurableJointMotion.Free;
-        public ConfigurableJointMotion angularZMotion { get; set; } = ConfigurableJointMotion.Free;
     }
 
     // A collider's world-space shape: a segment a–b swept by radius r (sphere when a == b, capsule
@@ -445,7 +388,6 @@ namespace UnityEngine
             if (a is null || b is null) return;
             if (ignore) ignored.Add(Key(a, b)); else ignored.Remove(Key(a, b));
         }
-        public static bool GetIgnoreCollision(Collider a, Collider b) => !(a is null) && !(b is null) && ignored.Contains(Key(a, b));
         static (IntPtr, IntPtr) Key(Collider a, Collider b) => (long)a.Pointer < (long)b.Pointer ? (a.Pointer, b.Pointer) : (b.Pointer, a.Pointer);
 
         // ---- queries ----
@@ -463,8 +405,6 @@ namespace UnityEngine
         }
         public static Il2CppReferenceArray<Collider> OverlapSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Candidates(layerMask, queryTriggerInteraction).Where(x => x.shape.Dist(position) <= radius).Select(x => x.col).ToArray();
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Candidates(layerMask, queryTriggerInteraction).Any(x => x.shape.Dist(position) <= radius);
 
         static RaycastHit[] Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance, int mask, QueryTriggerInteraction q)
         {
@@ -483,15 +423,6 @@ namespace UnityEngine
             => Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction);
         public static Il2CppStructArray<RaycastHit> RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default; bool any = false;
-            foreach (var h in Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction))
-                if (!any || h.distance < hitInfo.distance) { hitInfo = h; any = true; }
-            return any;
-        }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
         // ---- the step ----
         // A collider taking part in the step; its shape and box are cached until a push moves it.
@@ -587,7 +518,6 @@ namespace UnityEngine
             var poses = new List<(Rigidbody, Vector3, Quaternion)>();
             foreach (var b in dyn)
             {
-                b.velocity *= 1f / (1f + b.drag * dt);
                 Vector3 w = b.angularVelocity * (1f / (1f + b.angularDrag * dt));
                 if (w.magnitude > b.maxAngularVelocity) w = w.normalized * b.maxAngularVelocity;
                 b.angularVelocity = w;
@@ -668,7 +598,7 @@ namespace UnityEngine
 
             // (4) contact events: a pair that touches now but did not last step, for a moving body.
             var now = new HashSet<(IntPtr, IntPtr)>();
-            var fire = new List<(Entry self, Entry other, Vector3 rel, Vector3 point, Vector3 normal, float sep)>();
+            var fire = new List<(Entry self, Entry other, Vector3 rel, Vector3 point)>();
             foreach (var (P, Q) in Pairs(entries, TouchSlop))
                 for (int side = 0; side < 2; side++)
                 {
@@ -683,13 +613,13 @@ namespace UnityEngine
                     Vector3 va = pre.TryGetValue(A.body, out var v1) ? v1 : A.body.velocity;
                     if (va.sqrMagnitude <= 0f) continue;
                     Vector3 vb = B.body is null ? Vector3.zero : pre.TryGetValue(B.body, out var v2) ? v2 : B.body.velocity;
-                    fire.Add((A, B, va - vb, pt, n, sep));
+                    fire.Add((A, B, va - vb, pt));
                 }
             touching = now;
             foreach (var f in fire)
             {
                 var col = new Collision { collider = f.other.col, relativeVelocity = f.rel };
-                col.points = new[] { new ContactPoint { point = f.point, normal = f.normal, separation = f.sep, thisCollider = f.self.col, otherCollider = f.other.col } };
+                col.points = new[] { new ContactPoint { point = f.point } };
                 Send(f.self.body.gameObject, col);
                 if (!ReferenceEquals(f.self.col.gameObject, f.self.body.gameObject)) Send(f.self.col.gameObject, col);
             }
@@ -703,8 +633,8 @@ namespace UnityEngine
             Vector3 pa = b.transform.TransformPoint(j.anchor);
             if (j.autoConfigureConnectedAnchor && !j.autoDone) j.connectedAnchor = hasCb ? cb.transform.InverseTransformPoint(pa) : pa;
             Quaternion frame = b.rotation;
-            Vector3 target = (hasCb ? cb.transform.TransformPoint(j.connectedAnchor) : j.connectedAnchor) + frame * j.targetPosition;
-            Vector3 vo = (hasCb ? cb.velocity : Vector3.zero) + frame * j.targetVelocity;
+            Vector3 target = (hasCb ? cb.transform.TransformPoint(j.connectedAnchor) : j.connectedAnchor);
+            Vector3 vo = (hasCb ? cb.velocity : Vector3.zero);
             float m = b.mass; Vector3 dv = Vector3.zero, force = Vector3.zero;
             for (int i = 0; i < 3; i++)
             {
@@ -728,7 +658,6 @@ namespace UnityEngine
                 w = wx / (1f + dt * MathF.Max(j.angularXDrive.positionDamper, 0f) / m) + (w - wx) / (1f + dt * MathF.Max(j.angularYZDrive.positionDamper, 0f) / m);
             }
             b.angularVelocity = w;
-            if (force.magnitude > j.breakForce) Object.DestroyNow(j);
         }
 
         static void Send(GameObject go, Collision c)

@@ -33,7 +33,6 @@ namespace UnityEngine
         Dictionary<string, Color> colors = new Dictionary<string, Color>();
         Dictionary<string, float> floats = new Dictionary<string, float>();
         Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
-        Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();
         Dictionary<string, Vector2> texScale = new Dictionary<string, Vector2>();
         Dictionary<string, Vector2> texOffset = new Dictionary<string, Vector2>();
         HashSet<string> keywords = new HashSet<string>();
@@ -47,35 +46,25 @@ namespace UnityEngine
             if (source is null) throw new ArgumentNullException(nameof(source));
             shader = source.shader; name = source.name; renderQueue = source.renderQueue;
             colors = new Dictionary<string, Color>(source.colors); floats = new Dictionary<string, float>(source.floats);
-            textures = new Dictionary<string, Texture>(source.textures); vectors = new Dictionary<string, Vector4>(source.vectors);
+            textures = new Dictionary<string, Texture>(source.textures);
             texScale = new Dictionary<string, Vector2>(source.texScale); texOffset = new Dictionary<string, Vector2>(source.texOffset);
             keywords = new HashSet<string>(source.keywords);
             Register(this);
         }
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = -1;
-        public Color color { get => GetColor("_BaseColor"); set => SetColor("_BaseColor", value); }
-        public Texture mainTexture { get => GetTexture("_BaseMap"); set => SetTexture("_BaseMap", value); }
         public bool HasProperty(string n) => colors.ContainsKey(n) || floats.ContainsKey(n) || textures.ContainsKey(n)
-            || vectors.ContainsKey(n) || texScale.ContainsKey(n) || texOffset.ContainsKey(n);
+            || texScale.ContainsKey(n) || texOffset.ContainsKey(n);
         public void SetColor(string n, Color c) => colors[n] = c;
         public Color GetColor(string n) => colors.TryGetValue(n, out var c) ? c : default;
         public void SetFloat(string n, float v) => floats[n] = v;
-        public float GetFloat(string n) => floats.TryGetValue(n, out var v) ? v : 0f;
         public void SetTexture(string n, Texture t) => textures[n] = t;
-        public Texture GetTexture(string n) => textures.TryGetValue(n, out var t) ? t : null;
-        public void SetVector(string n, Vector4 v) => vectors[n] = v;
-        public Vector4 GetVector(string n) => vectors.TryGetValue(n, out var v) ? v : default;
         public void SetTextureScale(string n, Vector2 s) => texScale[n] = s;
-        public Vector2 GetTextureScale(string n) => texScale.TryGetValue(n, out var s) ? s : new Vector2(1f, 1f);
         public void SetTextureOffset(string n, Vector2 o) => texOffset[n] = o;
-        public Vector2 GetTextureOffset(string n) => texOffset.TryGetValue(n, out var o) ? o : default;
         public void EnableKeyword(string k) => keywords.Add(k);
-        public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     }
 
-    public enum TextureFormat { RGBA32, ARGB32, RGB24 }
+    public enum TextureFormat { RGBA32 }
 
     public class Texture : Object
     {
@@ -88,15 +77,11 @@ namespace UnityEngine
     {
         // Rows bottom-first: pixel (x, y) is at y * width + x.
         internal Color32[] pixels;
-        internal int applyCount;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width; this.height = height; format = textureFormat; mipmapCount = mipChain ? 2 : 1;
+            this.width = width; this.height = height;
             pixels = Pixels(width, height); Register(this);
         }
-        public TextureFormat format { get; }
-        public int mipmapCount { get; }
         // Copies from RenderTexture.active; with none active the screen is read, and nothing is drawn there either.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
@@ -112,37 +97,22 @@ namespace UnityEngine
                     pixels[dy * width + dx] = rt.pixels[ry * rt.width + rx];
                 }
         }
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) => applyCount++;
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
         public Il2CppStructArray<Color32> GetPixels32() => new Il2CppStructArray<Color32>((Color32[])pixels.Clone());
-        public void SetPixel(int x, int y, Color c)
-        {
-            if (x < 0 || y < 0 || x >= width || y >= height) return;
-            pixels[y * width + x] = new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
-        }
-        public Color GetPixel(int x, int y)
-        {
-            if (pixels.Length == 0) return default;
-            var p = pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-            return new Color(p.r / 255f, p.g / 255f, p.b / 255f, p.a / 255f);
-        }
-        static byte B(float v) => (byte)Mathf.Clamp(Mathf.RoundToInt(v * 255f), 0, 255);
     }
 
     public class RenderTexture : Texture
     {
         // All zeros: nothing is rendered, and a camera with this target draws nothing into it.
         internal Color32[] pixels;
-        bool created;
         public RenderTexture(int width, int height, int depth)
         {
-            this.width = width; this.height = height; this.depth = depth;
+            this.width = width; this.height = height;
             pixels = Pixels(width, height); Register(this);
         }
-        public int depth { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool Create() { created = true; return true; }
-        public void Release() => created = false;
-        public bool IsCreated() => created && !destroyed;
+        public bool Create() { return true; }
+        public void Release() { }
         public static RenderTexture active { get; set; }
     }
 
@@ -153,15 +123,13 @@ namespace UnityEngine
         Matrix4x4[] binds = new Matrix4x4[0];
         public Mesh() { Register(this); }
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
-        public int[] triangles { get => (int[])tris.Clone(); set => tris = value == null ? new int[0] : (int[])value.Clone(); }
-        public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
+        public int[] triangles { set => tris = value == null ? new int[0] : (int[])value.Clone(); }
         public Il2CppStructArray<Matrix4x4> bindposes
         {
             get => new Il2CppStructArray<Matrix4x4>((Matrix4x4[])binds.Clone());
             set => binds = value == null ? new Matrix4x4[0] : value.ToArray();
         }
         public Bounds bounds { get; set; }
-        public int vertexCount => verts.Length;
         public void RecalculateBounds()
         {
             if (verts.Length == 0) { bounds = default; return; }
@@ -188,11 +156,6 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].sqrMagnitude > 1e-20f ? n[i].normalized : Vector3.zero;
             norms = n;
         }
-        internal Mesh Copy(string newName) => new Mesh
-        {
-            name = newName, verts = (Vector3[])verts.Clone(), tris = (int[])tris.Clone(), norms = (Vector3[])norms.Clone(),
-            binds = (Matrix4x4[])binds.Clone(), bounds = bounds
-        };
 
         // Placeholder geometry for GameObject.CreatePrimitive, sized as the engine's built-ins.
         internal static Mesh Primitive(PrimitiveType t)
@@ -203,10 +166,6 @@ namespace UnityEngine
                 case PrimitiveType.Quad:
                     v.AddRange(new[] { new Vector3(-.5f, -.5f, 0f), new Vector3(.5f, -.5f, 0f), new Vector3(-.5f, .5f, 0f), new Vector3(.5f, .5f, 0f) });
                     tr.AddRange(new[] { 0, 3, 1, 3, 0, 2 }); // faces -z
-                    break;
-                case PrimitiveType.Plane:
-                    v.AddRange(new[] { new Vector3(-5f, 0f, -5f), new Vector3(5f, 0f, -5f), new Vector3(-5f, 0f, 5f), new Vector3(5f, 0f, 5f) });
-                    tr.AddRange(new[] { 0, 2, 3, 0, 3, 1 }); // faces +y
                     break;
                 case PrimitiveType.Sphere:
                     const int rings = 6, segs = 12;
@@ -232,8 +191,8 @@ namespace UnityEngine
                     }
                     break;
                 default:
-                    // Cube is 1×1×1; capsule and cylinder are boxes of their 1×2×1 size.
-                    var half = t == PrimitiveType.Cube ? new Vector3(.5f, .5f, .5f) : new Vector3(.5f, 1f, .5f);
+                    // Cube is 1×1×1.
+                    var half = new Vector3(.5f, .5f, .5f);
                     var axes = new[] { Vector3.right, Vector3.up, Vector3.forward };
                     for (int k = 0; k < 6; k++)
                     {
@@ -262,7 +221,6 @@ namespace UnityEngine
     {
         Material[] slots = new Material[0];
         bool[] own = new bool[0]; // slot holds this renderer's own copy, made by a material(s) read
-        public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public Material sharedMaterial
@@ -278,42 +236,16 @@ namespace UnityEngine
         public Material material
         {
             get { Instance(); return slots.Length > 0 ? slots[0] : null; }
-            set => sharedMaterial = value;
         }
         public Il2CppReferenceArray<Material> materials
         {
             get { Instance(); return new Il2CppReferenceArray<Material>((Material[])slots.Clone()); }
-            set => sharedMaterials = value;
         }
         // Like the engine: the first read of material(s) swaps shared slots for per-renderer copies.
         void Instance()
         {
             for (int i = 0; i < slots.Length; i++)
                 if (!own[i] && !(slots[i] is null)) { slots[i] = new Material(slots[i]) { name = slots[i].name + " (Instance)" }; own[i] = true; }
-        }
-        public Bounds bounds
-        {
-            get
-            {
-                var pts = WorldPoints();
-                if (pts == null || pts.Count == 0) { var s = transform.lossyScale; return new Bounds(transform.position, new Vector3(Math.Abs(s.x), Math.Abs(s.y), Math.Abs(s.z))); }
-                Vector3 lo = pts[0], hi = pts[0];
-                foreach (var p in pts)
-                {
-                    lo = new Vector3(Math.Min(lo.x, p.x), Math.Min(lo.y, p.y), Math.Min(lo.z, p.z));
-                    hi = new Vector3(Math.Max(hi.x, p.x), Math.Max(hi.y, p.y), Math.Max(hi.z, p.z));
-                }
-                return new Bounds((lo + hi) * 0.5f, hi - lo);
-            }
-        }
-        internal virtual List<Vector3> WorldPoints() => MeshCorners(GetComponent<MeshFilter>()?.sharedMesh, transform);
-        internal static List<Vector3> MeshCorners(Mesh m, Transform t)
-        {
-            if (m is null || m.vertexCount == 0) return null;
-            Vector3 lo = m.bounds.min, hi = m.bounds.max; var l = new List<Vector3>();
-            for (int i = 0; i < 8; i++)
-                l.Add(t.TransformPoint(new Vector3((i & 1) == 0 ? lo.x : hi.x, (i & 2) == 0 ? lo.y : hi.y, (i & 4) == 0 ? lo.z : hi.z)));
-            return l;
         }
         // A copy made by Instantiate has its own slot array and makes its own copies on its first read.
         internal override void OnCloned() { slots = (Material[])slots.Clone(); own = new bool[slots.Length]; }
@@ -329,32 +261,22 @@ namespace UnityEngine
             get => new Il2CppReferenceArray<Transform>((Transform[])boneArr.Clone());
             set => boneArr = value == null ? new Transform[0] : value.ToArray();
         }
-        public Transform rootBone { get; set; }
         public Mesh sharedMesh { get; set; }
         public bool updateWhenOffscreen { get; set; }
-        internal override List<Vector3> WorldPoints() => MeshCorners(sharedMesh, rootBone != null ? rootBone : transform);
         internal override void OnCloned() { base.OnCloned(); boneArr = (Transform[])boneArr.Clone(); }
     }
 
     public class MeshFilter : Component
     {
-        Mesh shared; bool own;
-        public Mesh sharedMesh { get => shared; set { shared = value; own = false; } }
-        // Reading mesh gives this filter its own copy of the shared mesh, once.
-        public Mesh mesh
-        {
-            get { if (!own && !(shared is null)) { shared = shared.Copy(shared.name + " Instance"); own = true; } return shared; }
-            set { shared = value; own = true; }
-        }
-        internal override void OnCloned() => own = false;
+        Mesh shared;
+        public Mesh sharedMesh { set { shared = value; } }
     }
 
-    public enum StereoTargetEyeMask { None, Left, Right, Both }
+    public enum StereoTargetEyeMask { None, Both }
 
     public class Camera : Behaviour
     {
         Matrix4x4? customProjection;
-        float? customAspect;
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
@@ -363,29 +285,14 @@ namespace UnityEngine
         public int cullingMask { get; set; } = -1;
         public RenderTexture targetTexture { get; set; }
         public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
-        public float aspect
-        {
-            get => customAspect ?? (targetTexture != null && targetTexture.height > 0 ? (float)targetTexture.width / targetTexture.height : 16f / 9f);
-            set => customAspect = value;
-        }
-        public void ResetAspect() => customAspect = null;
         public Matrix4x4 projectionMatrix
         {
-            get
-            {
-                if (customProjection.HasValue) return customProjection.Value;
-                float f = 1f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f), n = nearClipPlane, r = farClipPlane;
-                var m = new Matrix4x4();
-                m.m00 = f / aspect; m.m11 = f; m.m22 = (r + n) / (n - r); m.m23 = 2f * r * n / (n - r); m.m32 = -1f;
-                return m;
-            }
             set => customProjection = value;
         }
-        public void ResetProjectionMatrix() => customProjection = null;
         public static Camera main => live.OfType<Camera>().FirstOrDefault(c => !c.destroyed && c.isActiveAndEnabled && c.gameObject.tag == "MainCamera");
     }
 
-    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightType { Point }
 
     public class Light : Behaviour
     {
@@ -393,7 +300,6 @@ namespace UnityEngine
         public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public float range { get; set; } = 10f;
         public float intensity { get; set; } = 1f;
-        public float spotAngle { get; set; } = 30f;
     }
 
     public class LineRenderer : Renderer
@@ -401,49 +307,37 @@ namespace UnityEngine
         Vector3[] pos = new Vector3[2];
         public int positionCount
         {
-            get => pos.Length;
             set { var p = new Vector3[Math.Max(0, value)]; Array.Copy(pos, p, Math.Min(pos.Length, p.Length)); pos = p; }
         }
         // Indices outside positionCount are ignored (the engine only logs them).
         public void SetPosition(int index, Vector3 position) { if (index >= 0 && index < pos.Length) pos[index] = position; }
-        public Vector3 GetPosition(int index) => index >= 0 && index < pos.Length ? pos[index] : Vector3.zero;
-        public void SetPositions(Il2CppStructArray<Vector3> positions)
-        {
-            if (positions == null) return;
-            for (int i = 0; i < positions.Length && i < pos.Length; i++) pos[i] = positions[i];
-        }
         public Color startColor { get; set; } = new Color(1f, 1f, 1f, 1f);
         public Color endColor { get; set; } = new Color(1f, 1f, 1f, 1f);
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public bool useWorldSpace { get; set; } = true;
-        internal override List<Vector3> WorldPoints() => pos.Select(p => useWorldSpace ? p : transform.TransformPoint(p)).ToList();
         internal override void OnCloned() { base.OnCloned(); pos = (Vector3[])pos.Clone(); }
     }
 
     public class ParticleSystem : Component
     {
-        bool playing, paused;
-        public void Play(bool withChildren = true) { playing = true; paused = false; }
-        public void Stop(bool withChildren = true) { playing = false; paused = false; }
-        public void Pause(bool withChildren = true) { if (playing) { playing = false; paused = true; } }
+        bool playing;
+        public void Play(bool withChildren = true) { playing = true; }
+        public void Stop(bool withChildren = true) { playing = false; }
         public bool isPlaying => playing;
-        public bool isPaused => paused;
-        public bool isStopped => !playing && !paused;
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine.Animations
 {
-    public enum Axis { None = 0, X = 1, Y = 2, Z = 4 }
+    public enum Axis { }
 }
 
 namespace UnityEngine.LowLevelPhysics
 {
-    public enum GeometryType { Sphere, Capsule, Box, ConvexMesh, TriangleMesh, Terrain }
+    public enum GeometryType { }
 }
