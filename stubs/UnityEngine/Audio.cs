@@ -23,7 +23,7 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         // Every Play of a source that can be heard, for the host's "show sounds".
-        internal readonly record struct PlayEntry(string Clip);
+        internal readonly record struct PlayEntry(string Clip, float Volume);
         internal static readonly List<PlayEntry> Played = new List<PlayEntry>();
         internal static void Reset() => Played.Clear();
 
@@ -55,7 +55,7 @@ namespace UnityEngine
         {
             if (clipRef == null || !isActiveAndEnabled) return;
             playing = true; pos0 = 0f; t0 = Time.time;
-            Played.Add(new PlayEntry(clipRef.name));
+            Played.Add(new PlayEntry(clipRef.name, volume));
         }
         public void Stop() { playing = false; pos0 = 0f; }
         public bool isPlaying => playing && clipRef != null && isActiveAndEnabled && (loop || Position() < clipRef.length);

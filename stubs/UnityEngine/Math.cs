@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's math types (Vector2/3/4, Quaternion, Matrix4x4, Mathf, Color, Color32, Rect, Bounds, Random), written from the callers and Unity's documented behaviour, not from Unity's source.
+// Stand-in for the Unity engine's math types (Vector2/3, Quaternion, Matrix4x4, Mathf, Color, Color32, Rect, Bounds, Random), written from the callers and Unity's documented behaviour, not from Unity's source.
 using System.Globalization;
 using SM = System.Math;
 
