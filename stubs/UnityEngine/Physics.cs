@@ -8,7 +8,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force, Acceleration, VelocityChange }
+    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
     public enum QueryTriggerInteraction { UseGlobal, Ignore }
     public enum RotationDriveMode { XYAndZ, Slerp }
 
@@ -37,6 +37,7 @@ namespace UnityEngine
             {
                 case ForceMode.Force: velocity += f * (dt / mass); break;
                 case ForceMode.Acceleration: velocity += f * dt; break;
+                case ForceMode.Impulse: velocity += f / mass; break;
                 default: velocity += f; break;
             }
         }
