@@ -268,13 +268,19 @@ namespace GraveyardMod
             return go.AddComponent<Rigidbody>();
         }
 
+        void KillTestBodies()
+        {
+            foreach (var rb in new[] { dbgCube, dbgBall }) { var g = rb != null ? rb.gameObject : null; KillGO(ref g); }
+            dbgCube = dbgBall = null;
+        }
+
         // The ability self test: one step a frame or more, each timed from dbgT0, once per wear.
         void SelfTest()
         {
             if (!worn)
             {
-                if (dbgStep != 0) { var c = dbgCube != null ? dbgCube.gameObject : null; var b = dbgBall != null ? dbgBall.gameObject : null; KillGO(ref c); KillGO(ref b); }
-                dbgStep = 0; dbgCube = dbgBall = null;
+                if (dbgStep != 0) KillTestBodies();
+                dbgStep = 0;
                 return;
             }
             // dbgT0 < 0 marks a step's first frame
@@ -338,8 +344,7 @@ namespace GraveyardMod
                 Check("companion fetch", rs == RS.Present, "state=" + rs, 9);
                 break;
             case 9:
-                var cube = dbgCube.gameObject; var ball = dbgBall.gameObject;
-                KillGO(ref cube); KillGO(ref ball); dbgCube = dbgBall = null;
+                KillTestBodies();
                 Dbg("done: " + dbgOk + " ok, " + dbgFail + " failed, " + dbgSkip + " skipped", 0);
                 dbgStep = 10;
                 break;

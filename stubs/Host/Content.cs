@@ -9,7 +9,7 @@ namespace Host
     internal static class Content
     {
         const string Lit = "Universal Render Pipeline/Lit", Unlit = "Universal Render Pipeline/Unlit", Broken = "Legacy/Broken Toon";
-        static readonly string[] Fingers = { "Thumb", "Index", "Middle", "Ring", "Little" }, Segs = { "Proximal", "Intermediate", "Distal" };
+        internal static readonly string[] Fingers = { "Thumb", "Index", "Middle", "Ring", "Little" }, Segs = { "Proximal", "Intermediate", "Distal" };
         // Finger roots of the left hand (1.8 m body); the right hand mirrors x.
         static readonly Vector3[] FingerRoot = { new Vector3(-0.74f, 1.41f, 0.045f), new Vector3(-0.80f, 1.42f, 0.035f), new Vector3(-0.81f, 1.42f, 0.012f), new Vector3(-0.80f, 1.42f, -0.012f), new Vector3(-0.78f, 1.42f, -0.035f) };
         // Every clip name the mod plays, with its length in seconds.

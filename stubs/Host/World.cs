@@ -21,7 +21,6 @@ namespace Host
     internal sealed class World
     {
         internal const float Dt = 1f / 60f, PelvisR = 0.3f;
-        static readonly string[] Fingers = { "Thumb", "Index", "Middle", "Ring", "Little" }, Segs = { "Proximal", "Intermediate", "Distal" };
         internal MelonMod Mod;
         internal RigManager Rig;
         internal Rigidbody Pelvis;
@@ -153,8 +152,8 @@ namespace Host
                 var c = side == "Left" ? Rig.controllerRig.leftController : Rig.controllerRig.rightController;
                 float[] curl = { Mathf.Max(c.thumb, c.thumbTouch ? 0.5f : 0f), Mathf.Max(c.index, c.trigger), Mathf.Max(c.middle, c.grip), Mathf.Max(c.ring, c.grip), Mathf.Max(c.ring, c.grip) };
                 Vector3 axis = side == "Left" ? Vector3.forward : Vector3.back;
-                for (int f = 0; f < 5; f++) foreach (var sg in Segs)
-                    if (rest.TryGetValue(side + Fingers[f] + sg, out var fb)) fb.t.localRotation = fb.r * Quaternion.AngleAxis(Mathf.Clamp01(curl[f]) * 90f, axis);
+                for (int f = 0; f < 5; f++) foreach (var sg in Content.Segs)
+                    if (rest.TryGetValue(side + Content.Fingers[f] + sg, out var fb)) fb.t.localRotation = fb.r * Quaternion.AngleAxis(Mathf.Clamp01(curl[f]) * 90f, axis);
             }
             Vector3 hv = Pelvis.velocity; hv.y = 0f;
             gait = hv.magnitude > 0.3f ? gait + hv.magnitude * Dt * 3f / Size : 0f;
