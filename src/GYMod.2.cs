@@ -151,6 +151,8 @@ namespace GraveyardMod
             TryRun("TD Jump", TeardownJump);
             TryRun("TD Hands", TeardownHands);
             TryRun("TD Mirror", DestroyMirror);
+            // Ragdolls are only timed while worn, so every NPC still held limp gets its muscles back now.
+            TryRun("TD Rags", () => { foreach (var r in rags) r.until = now; UpdateRagdolls(); });
             foreach (var g in spawned) { try { if (g != null) UnityEngine.Object.Destroy(g); } catch { } }
             spawned.Clear();
             root = null; fxRoot = null;

@@ -170,10 +170,11 @@ namespace GraveyardMod
                 if (mirGO != null) UnityEngine.Object.Destroy(mirGO);
                 if (mirCamGO != null) UnityEngine.Object.Destroy(mirCamGO);
                 if (mirRT != null) { mirRT.Release(); UnityEngine.Object.Destroy(mirRT); }
+                if (mirMat != null) UnityEngine.Object.Destroy(mirMat);
             } catch {}
             // References are cleared even if a destroy throws, so the mirror counts as gone either
             // way.
-            mirGO = null; mirCamGO = null; mirCam = null; mirRT = null;
+            mirGO = null; mirCamGO = null; mirCam = null; mirRT = null; mirMat = null;
         }
 
         Vector3 HeadFwd()

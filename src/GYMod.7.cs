@@ -230,7 +230,7 @@ namespace GraveyardMod
 
             // trail: attached to the pivot only while moving, left to fade out when he stops
             bool flying = rs == RS.Swoop || rs == RS.Dive || rs == RS.Glide || rs == RS.Arc || (rs == RS.Return && rVel.magnitude > 6);
-            if (flying && rTrail == null) { rTrail = SpawnFX("FX_ReemTrail", rPos, Quaternion.identity, 0); if (rTrail != null) rTrail.transform.SetParent(rPivot, false); }
+            if (flying && rTrail == null) { rTrail = SpawnFX("FX_ReemTrail", rPos, Quaternion.identity, 0); if (rTrail != null) rTrail.transform.SetParent(rPivot, true); }
             // Unparent with the world position kept, so the trail stays where he stopped and is
             // destroyed after 0.6 s. Any exception during this is swallowed.
             if (!flying && rTrail != null) { GameObject tr = rTrail; rTrail = null; try { tr.transform.SetParent(null, true); Object.Destroy(tr, 0.6f); } catch { } }

@@ -225,7 +225,10 @@ namespace Tests
         public void Reem_ThrowsAnNpcThatTakesImpactDamage()
         {
             var w = G.Start().Do("avatar graveyard", "npc Bob 0.3 0 8", "wait 1", Aim("R", 0.3f, 1f, 8f), "wait 0.2").Do(Twice("R", "b"));
-            w.Do("set R trigger 1", "wait 0.1", "set R trigger 0", "wait 9");
+            w.Do("set R trigger 1", "wait 0.1", "set R trigger 0", "wait 0.5");
+            // the trail rides on him, not displaced by the point where it was spawned
+            Assert.True(Vector3.Distance(G.Go("FX_ReemTrail(Clone)").transform.position, G.Go("GY_ReemPivot").transform.position) < 0.3f);
+            w.Do("wait 8.5");
             Assert.True(G.Go("Bob").transform.position.z > 15f);
             Assert.True(Hp("Bob") < 100f);
         }
