@@ -1,15 +1,10 @@
-using HarmonyLib;
 using MelonLoader;
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
-using Il2CppSLZ.Marrow.PuppetMasta;
 using Il2CppSLZ.Marrow.Combat;
-using Il2CppSLZ.VRMK;
 
 namespace GraveyardMod
 {

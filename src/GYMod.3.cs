@@ -1,10 +1,7 @@
 using MelonLoader;
-using HarmonyLib;
 using UnityEngine;
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;

@@ -1,10 +1,6 @@
-using System;
-using HarmonyLib;
-using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using UnityEngine;
-using Il2CppSLZ.Marrow;
 
 namespace GraveyardMod
 {

@@ -1,6 +1,5 @@
 using MelonLoader;
 using UnityEngine;
-using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
 
 namespace GraveyardMod

@@ -1,7 +1,4 @@
-using System;
-using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
 using MelonLoader;
 using UnityEngine;

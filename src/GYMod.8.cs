@@ -1,17 +1,7 @@
 using UnityEngine;
-using HarmonyLib;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppSLZ.Marrow;
-using Il2CppSLZ.Marrow.Warehouse;
-using Il2CppSLZ.Marrow.VisualEffects;
-using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.AI;
-using Il2CppSLZ.Marrow.Pool.MarrowPools;
-using Il2CppSLZ.SFX;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace GraveyardMod;
 

@@ -1,26 +1,13 @@
 using HarmonyLib;
-using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Bonelab;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
-using Il2CppSLZ.Marrow.Interaction;
-using Il2CppSLZ.Marrow.Pool;
-using Il2CppSLZ.Marrow.PuppetMasta;
 using Il2CppSLZ.Marrow.Warehouse;
-using Il2CppSLZ.VFX;
-using Il2CppSLZ.VRMK;
 using MelonLoader;
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
-using UnityEngine.Animations;
-using UnityEngine.Rendering;
-using Il2CppSLZ.Marrow.Audio;
-using Il2CppSLZ.Marrow.SceneStreaming;
-using Il2CppSLZ.Marrow.Movement;
-using UnityEngine.LowLevelPhysics;
 
 namespace GraveyardMod
 {

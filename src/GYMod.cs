@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using HarmonyLib;
 using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
@@ -9,7 +8,6 @@ using MelonLoader;
 using UnityEngine;
 using Random=UnityEngine.Random;
 using Physics=UnityEngine.Physics;
-using Object=UnityEngine.Object;
 using Avatar=Il2CppSLZ.VRMK.Avatar;
 using Animator = UnityEngine.Animator;
 using Material = UnityEngine.Material;

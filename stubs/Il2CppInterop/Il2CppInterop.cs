@@ -70,17 +70,3 @@ namespace Il2CppInterop.Runtime.Injection
         internal static void Reset() => registered.Clear();
     }
 }
-
-namespace Il2CppInterop.Runtime
-{
-    // Namespace imported by the mod.
-    public static class Il2CppClassPointerStore<T> { }
-}
-namespace Il2CppInterop.Runtime.InteropTypes.Fields
-{
-    public sealed class Il2CppValueField<T> where T : unmanaged { }
-}
-namespace Il2CppInterop.Runtime.Runtime
-{
-    public static class Il2CppApi { }
-}

@@ -1,4 +1,4 @@
-// Plain stand-in for the game's own boot scene type and for namespaces the mod imports, written from the mod's calls.
+// Plain stand-in for the game's own boot scene type, written from the mod's calls.
 using System.Runtime.CompilerServices;
 using Il2CppSLZ.Marrow.Warehouse;
 using UnityEngine;
@@ -18,14 +18,3 @@ namespace Il2CppSLZ.Bonelab
         internal static void Reset() { LoadedLevel = null; }
     }
 }
-
-// Namespaces the mod imports without using anything in them.
-namespace Il2CppSLZ.Marrow.VisualEffects { public sealed class VisualEffectsMarker { } }
-namespace Il2CppSLZ.Marrow.Pool { public sealed class PoolNamespaceMarker { } }
-namespace Il2CppSLZ.Marrow.Pool.MarrowPools { public sealed class PoolsNamespaceMarker { } }
-namespace Il2CppSLZ.Marrow.Interaction { public sealed class InteractionMarker { } }
-namespace Il2CppSLZ.Marrow.Audio { public sealed class AudioNamespaceMarker { } }
-namespace Il2CppSLZ.Marrow.SceneStreaming { public sealed class SceneStreamingMarker { } }
-namespace Il2CppSLZ.Marrow.Movement { public sealed class MovementMarker { } }
-namespace Il2CppSLZ.VFX { public sealed class VfxNamespaceMarker { } }
-namespace Il2CppSLZ.SFX { public sealed class SfxNamespaceMarker { } }

@@ -331,13 +331,3 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On }
 }
-
-namespace UnityEngine.Animations
-{
-    public enum Axis { }
-}
-
-namespace UnityEngine.LowLevelPhysics
-{
-    public enum GeometryType { }
-}
