@@ -122,7 +122,7 @@ namespace GraveyardMod
             var col = mirGO.GetComponent<Collider>(); if (col != null) UnityEngine.Object.Destroy(col);
             mirGO.transform.position = mirP;
             mirGO.transform.rotation = Quaternion.LookRotation(-mirN, Vector3.up);
-            mirGO.transform.localScale = new Vector3(MW, 4f, 1f);
+            mirGO.transform.localScale = new Vector3(MW, MH, 1f);
             // This portrait texture roughly matches the quad's height-to-width ratio.
             mirRT = new RenderTexture(960, 1600, 24); mirRT.antiAliasing = 2; mirRT.Create();
             Material duplicated = null;
@@ -528,11 +528,11 @@ namespace GraveyardMod
                 recCam.farClipPlane = 150f;
                 recCam.stereoTargetEye = StereoTargetEyeMask.None;
                 recCam.allowHDR = false;
-                recRT = new RenderTexture(400, 400, 24);
+                recRT = new RenderTexture(RW, RH, 24);
                 recRT.Create();
                 recCam.targetTexture = recRT;
                 recCam.enabled = false; // rendered manually, once per shot
-                recTex = new Texture2D(400, 400, TextureFormat.RGBA32, false);
+                recTex = new Texture2D(RW, RH, TextureFormat.RGBA32, false);
             }
             catch (Exception e) { recBroken = true; Err("RecSetup", e); }
         }

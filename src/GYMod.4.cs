@@ -16,7 +16,7 @@ namespace GraveyardMod {
             try {
                 RenderTexture prev = RenderTexture.active;
                 RenderTexture.active = recRT;
-                recTex.ReadPixels(new Rect(0f, 0f, 400f, 400f), 0, 0);
+                recTex.ReadPixels(new Rect(0f, 0f, RW, RH), 0, 0);
                 recTex.Apply();
                 // The previous active render texture is restored so other rendering that reads
                 // RenderTexture.active is not left pointing at the capture target.
@@ -38,8 +38,8 @@ namespace GraveyardMod {
                 BitConverter.GetBytes(40).CopyTo(bmp, 14);
                 // Positive height means rows are stored bottom-up, which matches the bottom-first
                 // row order GetPixels32 returns, so no vertical flip is done.
-                BitConverter.GetBytes(400).CopyTo(bmp, 18);
-                BitConverter.GetBytes(400).CopyTo(bmp, 22);
+                BitConverter.GetBytes(RW).CopyTo(bmp, 18);
+                BitConverter.GetBytes(RH).CopyTo(bmp, 22);
                 // One colour plane and 24 bits per pixel; compression at offset 30 stays zero,
                 // meaning uncompressed.
                 bmp[26] = 1; bmp[28] = 24;
@@ -88,8 +88,8 @@ namespace GraveyardMod {
                 if (now < recTendUntil && now >= recTendNext && recTend < 50) {
                     recTendNext = now + 0.3f; recTend++;
                     Rec("tendril_" + tm.ToString(), () => {
-                        Vector3 a = tp[0], b = tp[6], c = (a + b) * 0.5f;
-                        // The camera distance grows with the span between tp[0] and tp[6] so the
+                        Vector3 a = tp[0], b = tp[N - 1], c = (a + b) * 0.5f;
+                        // The camera distance grows with the span from base to tip so the
                         // whole tendril stays in frame, but never closer than 3.2.
                         float dist = Mathf.Max(3.2f, Vector3.Distance(a, b) * 1.5f);
                         Vector3 f = HeadFwd();
@@ -148,7 +148,7 @@ namespace GraveyardMod {
                 rbn[i] = Bn(RN[i]);
                 if (rbn[i] != null) rbRest[i] = rbn[i].localRotation;
             }
-            rHaloLP = rbn[4] != null ? rbn[4].localPosition : Vector3.zero;
+            rHaloLP = rbn[R_HALO] != null ? rbn[R_HALO].localPosition : Vector3.zero;
             Transform sole = Bn("Reem_Sole");
             // rHip is the root-to-sole distance with a floor of 0.2; 0.47 is the fallback and the
             // reference size that FollowPoint scales against.
@@ -156,8 +156,8 @@ namespace GraveyardMod {
             Transform handR = Bn("Reem_Hand_R"), handL = Bn("Reem_Hand_L"), tailEnd = Bn("Reem_Tail_End");
             // Hand offsets are stored in the local space of the arm bones so ReemHands can follow
             // the hands as the bones move.
-            if (rbn[6] != null) rHandLR = rbn[6].InverseTransformPoint(handR != null ? handR.position : root.TransformPoint(new Vector3(-1.265f, 3.78f, -0.623f)));
-            if (rbn[8] != null) rHandLL = rbn[8].InverseTransformPoint(handL != null ? handL.position : root.TransformPoint(new Vector3(-0.463f, 3.787f, -0.362f)));
+            if (rbn[R_FAR] != null) rHandLR = rbn[R_FAR].InverseTransformPoint(handR != null ? handR.position : root.TransformPoint(new Vector3(-1.265f, 3.78f, -0.623f)));
+            if (rbn[R_FAL] != null) rHandLL = rbn[R_FAL].InverseTransformPoint(handL != null ? handL.position : root.TransformPoint(new Vector3(-0.463f, 3.787f, -0.362f)));
             tailOK = true;
             // Tail simulation runs only if all four tail bones exist.
             for (int i = 0; i < 4; i++) if (rbn[R_T1 + i] == null) tailOK = false;
@@ -167,7 +167,7 @@ namespace GraveyardMod {
                     Vector3 o = n.position, p;
                     if (i < 3) p = rbn[R_T1 + i + 1].position;
                     else if (tailEnd != null) p = tailEnd.position;
-                    else p = o + (o - rbn[19].position).normalized * 0.44f;
+                    else p = o + (o - rbn[R_T1 + 2].position).normalized * 0.44f;
                     tlLen[i] = Vector3.Distance(o, p);
                     tlRest[i] = n.localRotation;
                     tlDir[i] = n.InverseTransformDirection((p - o).normalized);
@@ -208,7 +208,7 @@ namespace GraveyardMod {
                 }
             }
             rs = RS.Follow; reemReady = false;
-            cFreq = 1.7f; cAmp = TRANGE;
+            cFreq = 1.7f; cAmp = 26f;
             fYawInit = false;
             fEyeO = Bn("Reem_EyeOpen"); fEyeH = Bn("Reem_EyeHappy"); fEyeB = Bn("Reem_EyeBlink");
             fMouS = Bn("Reem_MouthSmile"); fMouO = Bn("Reem_MouthOpen");
@@ -226,7 +226,7 @@ namespace GraveyardMod {
                 rRig.SetParent(rRigParent, false);
                 rRig.localPosition = rRigLP; rRig.localRotation = rRigLR;
                 for (int i = 0; i < rbn.Length; i++) if (rbn[i] != null) rbn[i].localRotation = rbRest[i];
-                if (rbn[4] != null) rbn[4].localPosition = rHaloLP;
+                if (rbn[R_HALO] != null) rbn[R_HALO].localPosition = rHaloLP;
             }
             if (rPivot != null) try { UnityEngine.Object.Destroy(rPivot.gameObject); } catch { }
             rPivot = null;
@@ -392,8 +392,8 @@ namespace GraveyardMod {
         void ForgetTarget() { ReemDropTarget(); rTgt = null; rBrainT = null; }
         // where the two hand bones are RIGHT NOW (bones move with the body)
         Vector3 ReemHands() {
-            Vector3 hr = rbn[6] != null ? rbn[6].TransformPoint(rHandLR) : rPos;
-            Vector3 hl = rbn[8] != null ? rbn[8].TransformPoint(rHandLL) : rPos;
+            Vector3 hr = rbn[R_FAR] != null ? rbn[R_FAR].TransformPoint(rHandLR) : rPos;
+            Vector3 hl = rbn[R_FAL] != null ? rbn[R_FAL].TransformPoint(rHandLL) : rPos;
             return (hr + hl) * 0.5f;
         }
         // FixedUpdate: move the anchor; the joint pulls the target after it

@@ -93,8 +93,8 @@ namespace GraveyardMod
                         Body(40, -25, 30, 0, 0, 0.3f, -6);
                         lookAtPlayer = false;
                     } else if (n > 3f) {
-                        Pose(4f, 34f, MW, 18f, 0.15f, 0f);
-                        Body(-16, -74, 10, 0, TRANGE, 0.2f, 6);
+                        Pose(4f, 34f, 2.4f, 18f, 0.15f, 0f);
+                        Body(-16, -74, 10, 0, 26, 0.2f, 6);
                     } else {
                         Pose(8f, 27f, 1.7f, 0f, 0f, 0f);
                         Body(16f, -80f, 28f, 0.14f, 8f, 1.1f, 4f);
@@ -155,7 +155,7 @@ namespace GraveyardMod
                     // Falls back to world forward when the player looks straight up or down and
                     // the flat forward vanishes.
                     hoff = hoff.sqrMagnitude > 1e-4f ? hoff.normalized : Vector3.forward;
-                    float standOff = MW;
+                    float standOff = 2.4f;
                     float wall;
                     // A wall within 3.1 m pulls the set-down spot 0.7 m short of it, never closer
                     // than 0.9 m.
@@ -199,11 +199,11 @@ namespace GraveyardMod
                     Vector3 hv2 = new Vector3(rVel.x, 0, rVel.z);
                     // Overshoot when the horizontal distance left is inside a stopping margin that
                     // grows with speed and with height above stand height. At 8 m/s and 1 m up,
-                    // the margin is 0.3 + 8*(0.1 + 1/7.5) + 64/TRANGE. The heading must also be
+                    // the margin is 0.3 + 8*(0.1 + 1/7.5) + 64/26. The heading must also be
                     // within about 14° of the spot (dot > 0.97). rsT > 0.5 keeps the momentum he
                     // entered with from firing it at once.
                     bool overshoot = (rsT > 0.5f && hd.magnitude < 0.3f + hv2.magnitude * (0.1f + Mathf.Max(0f, rPos.y - (groundY + rHip * 0.84f)) / 7.5f)
-                        + hv2.magnitude * hv2.magnitude / TRANGE && hv2.sqrMagnitude > 0.01f && hd.sqrMagnitude > 0.01f
+                        + hv2.magnitude * hv2.magnitude / 26f && hv2.sqrMagnitude > 0.01f && hd.sqrMagnitude > 0.01f
                         && Vector3.Dot(hv2.normalized, hd.normalized) > 0.97f);
                     if (overshoot) { skidDown = false; Enter(RS.Skid); }
                     // After 12 s he drops the carry and goes home.
@@ -346,7 +346,7 @@ namespace GraveyardMod
                     } else if (rsT < 1.72f) {
                         // the bow: a crouch and a slow lean forward
                         float q = (rsT - 1.4f) / 0.32f;
-                        tCrouch = q; tBody = TRANGE * q;
+                        tCrouch = q; tBody = 26f * q;
                         Arms(10, -80, 30);
                         Pose(-15f, 0f, 0f, 20f, 0.4f, 0);
                         tSq = 1f - 0.2f * q;
@@ -390,7 +390,7 @@ namespace GraveyardMod
                     Fly(follow, 14f, 18f, 2.2f, dt);
                     flap = n > 3f || Mathf.Abs(rVel.y) > 2f;
                     goalYaw = (n > 1.6f) ? Yaw(rVel) : Yaw(hf);
-                    Pose(4f, 34f, MW, 15f, 0.1f, 0f);
+                    Pose(4f, 34f, 2.4f, 15f, 0.1f, 0f);
                     Body(-14, -74, 10, 0, 25, 0.3f, 0);
                     float back = (rPos - follow).magnitude;
                     if (back < 0.6f && rsT > 0.4f) Enter(RS.Follow);

@@ -84,7 +84,7 @@ namespace GraveyardMod
             stompPh += dt * 2 * Mathf.PI * 5f;
             cWave = Mathf.Lerp(cWave, tWave, 1f - Mathf.Exp(-9 * dt));
             float sNow = Mathf.Sin(stompPh);
-            // The negative kick on vSq feeds the squash that cSq later applies to bone 4.
+            // The negative kick on vSq feeds the squash that cSq later applies to the halo.
             if (cStomp > 0.5f && (sPrev < 0) != (sNow < 0)) { Sfx("r_tap", rPos + Vector3.down * rHip, 0.7f, UnityEngine.Random.Range(0.9f, 1.2f)); vSq -= 1.6f; }
 
             // ---- wing strokes: rotate the wing bones about the pivot's own axes ----
@@ -101,12 +101,12 @@ namespace GraveyardMod
             dlo   = Mathf.Lerp(dlo,    5f, cWrap);
 
             // diagnostic: report once whether something else moved the wing bone between frames
-            if (rDiagN < 3 && rDiagHas && rbn[9] != null)
+            if (rDiagN < 3 && rDiagHas && rbn[R_WRA] != null)
             {
                 // rDiagSet is stored at the end of the previous frame. This check must run before
                 // the rest-pose reset below, or it would only ever compare the reset against
                 // itself.
-                float drift = Quaternion.Angle(rbn[9].localRotation, rDiagSet);
+                float drift = Quaternion.Angle(rbn[R_WRA].localRotation, rDiagSet);
                 if (drift > 1f) { LoggerInstance.Msg("[Reem] wing pose was changed by something else between frames: " + drift.ToString("F1") + " deg"); rDiagN++; }
                 else if (rDiagN == 0) { LoggerInstance.Msg("[Reem] pose holds between frames (late phase)"); rDiagN = 3; }
             }
@@ -114,21 +114,21 @@ namespace GraveyardMod
             for (int i = 0; i < rbn.Length; i++) if (rbn[i] != null) rbn[i].localRotation = rbRest[i];
             // Restore the rest local position before the bob offset is added further down. Without
             // this, the += on position would pile up frame after frame.
-            if (rbn[4] != null) rbn[4].localPosition = rHaloLP;
+            if (rbn[R_HALO] != null) rbn[R_HALO].localPosition = rHaloLP;
 
             Vector3 pUp = Vector3.up, fwd = Vector3.forward, so = Vector3.right;
             float bob = Mathf.Sin(now * 2.1f);
-            RRot(1, Quaternion.AngleAxis(cBody + 2f*bob + 12f*Mathf.Clamp01(cCrouch), so) * Quaternion.AngleAxis(3f * Mathf.Sin(now * 1.1f) + cRock * sNow, fwd));
+            RRot(R_BODY, Quaternion.AngleAxis(cBody + 2f*bob + 12f*Mathf.Clamp01(cCrouch), so) * Quaternion.AngleAxis(3f * Mathf.Sin(now * 1.1f) + cRock * sNow, fwd));
 
             // ---- head / neck: aimed so he watches what he's doing ----
             // Generic Look (rLookSet) wins, then lookAtPlayer keeps his eyes on you, then the
             // reticle point while following, otherwise his current target.
             Vector3 lookAt = rLookSet ? rLookAt : lookAtPlayer ? playerHead : (rs == RS.Follow ? aimPointR : TargetPos());
-            if (rbn[3] != null)
+            if (rbn[R_HEAD] != null)
             {
                 // The look direction is expressed in pivot space, so yaw and pitch are measured
                 // relative to the body, not the world.
-                Vector3 wd = Quaternion.Inverse(rPivot.rotation) * (lookAt - rbn[3].position);
+                Vector3 wd = Quaternion.Inverse(rPivot.rotation) * (lookAt - rbn[R_HEAD].position);
                 float ty = Mathf.Clamp(Mathf.Atan2(wd.x, wd.z) * Mathf.Rad2Deg, -70f, 70f);       // turn
                 float tp = Mathf.Clamp(-Mathf.Atan2(wd.y, new Vector2(wd.x, wd.z).magnitude) * Mathf.Rad2Deg, -50f, 40f); // pitch
                 if (cWrap > 0.5f) { ty = 0f; tp = 20f; }     // clap: eyes down on his own chest
@@ -138,25 +138,25 @@ namespace GraveyardMod
                 rLookPit = Mathf.Lerp(rLookPit, tp, 1f - Mathf.Exp(-7f * dt));
             }
             float pit = rLookPit + cHeadDown + 5f * cStomp * Mathf.Abs(sNow);
-            // The neck takes 35% of the look and the head (line 125) takes 65%, so together they
+            // The neck takes 35% of the look and the head takes 65%, so together they
             // turn by the full yaw and pitch.
-            RRot(2, Quaternion.AngleAxis(rLookYaw * 0.35f, pUp) * Quaternion.AngleAxis(pit * 0.35f, so));
-            RRot(3, Quaternion.AngleAxis(rLookYaw*0.65f, pUp) * Quaternion.AngleAxis(pit*0.65f + 2*bob, so) * Quaternion.AngleAxis(cTilt + 3f * Mathf.Sin(now * 0.7f), fwd));
+            RRot(R_NECK, Quaternion.AngleAxis(rLookYaw * 0.35f, pUp) * Quaternion.AngleAxis(pit * 0.35f, so));
+            RRot(R_HEAD, Quaternion.AngleAxis(rLookYaw*0.65f, pUp) * Quaternion.AngleAxis(pit*0.65f + 2*bob, so) * Quaternion.AngleAxis(cTilt + 3f * Mathf.Sin(now * 0.7f), fwd));
 
-            RRot(9, Quaternion.AngleAxis(sweep, pUp) * Quaternion.AngleAxis(mid, fwd));          // shoulder
+            RRot(R_WRA, Quaternion.AngleAxis(sweep, pUp) * Quaternion.AngleAxis(mid, fwd));          // shoulder
             RRot(R_WWA, Quaternion.AngleAxis(dofn, pUp) * Quaternion.AngleAxis(dlo, fwd));
 
             // mirrored wing
             RRot(R_WRB, Quaternion.AngleAxis(-sweep, pUp) * Quaternion.AngleAxis(-mid, fwd));
             RRot(R_WWB, Quaternion.AngleAxis(-dofn, pUp) * Quaternion.AngleAxis(-dlo, fwd));
 
-            // arms: idle sway plus the pump beat; cWave blends bones 5–6 into a wave
+            // arms: idle sway plus the pump beat; cWave blends the right arm into a wave
             float sway = 4f * Mathf.Sin(now * 1.3f) - legSwing * 0.3f + 3f * (cAmp / 30f) * Mathf.Sin(2 * Mathf.PI * sap - 1.2f);
             float pump = cPump * sNow;
-            RRot(5, Quaternion.AngleAxis(Mathf.Lerp(cArmFwd, 22f, cWave), pUp) * Quaternion.AngleAxis(-(Mathf.Lerp(cArmRaise + pump, 58f, cWave) + sway), fwd));
-            RRot(6, Quaternion.AngleAxis(Mathf.Lerp(cElbow + Mathf.Max(0, pump), 55f + 32f * Mathf.Sin(now * 13f), cWave), pUp));
-            RRot(7, Quaternion.AngleAxis(-cArmFwd, pUp) * Quaternion.AngleAxis(cArmRaise - pump + sway, fwd));
-            RRot(8, Quaternion.AngleAxis(-(cElbow + Mathf.Max(0, -pump)), pUp));
+            RRot(R_UAR, Quaternion.AngleAxis(Mathf.Lerp(cArmFwd, 22f, cWave), pUp) * Quaternion.AngleAxis(-(Mathf.Lerp(cArmRaise + pump, 58f, cWave) + sway), fwd));
+            RRot(R_FAR, Quaternion.AngleAxis(Mathf.Lerp(cElbow + Mathf.Max(0, pump), 55f + 32f * Mathf.Sin(now * 13f), cWave), pUp));
+            RRot(R_UAL, Quaternion.AngleAxis(-cArmFwd, pUp) * Quaternion.AngleAxis(cArmRaise - pump + sway, fwd));
+            RRot(R_FAL, Quaternion.AngleAxis(-(cElbow + Mathf.Max(0, -pump)), pUp));
 
             // leg salute + standing-kick wind-up (cKick 0→1 swings each leg by up to ±8°)
             float kickA = cKick * 8f;
@@ -169,12 +169,12 @@ namespace GraveyardMod
             RRot(R_THL, Quaternion.AngleAxis(trail2, so) * Quaternion.AngleAxis(-4f * Mathf.Max(0, cLegTuck - cSplit), fwd));
             RRot(R_SHL, Quaternion.AngleAxis(10f*(1f - Mathf.Clamp01(cCrouch)) + 6f*kickA*0.1f*Mathf.Sin(now*2.6f+3f) + 80f * Mathf.Max(0, cLegTuck - cSplit) + 60f * Mathf.Clamp01(cCrouch) + 85f * Mathf.Max(0, cStomp * Mathf.Max(0, -sNow)), so));
 
-            // ---- bone 4: a small bob plus squash ----
-            if (rbn[4] != null) rbn[4].position += rPivot.up * (0.03f * Mathf.Sin(now * 2.2f) + 0.05f * (cSq - 1f));
+            // ---- halo: a small bob plus squash ----
+            if (rbn[R_HALO] != null) rbn[R_HALO].position += rPivot.up * (0.03f * Mathf.Sin(now * 2.2f) + 0.05f * (cSq - 1f));
 
             // Store the pose only after every rotation for the frame has been applied, so the next
             // frame's check sees the final value.
-            if (rbn[9] != null) { rDiagSet = rbn[9].localRotation; rDiagHas = true; }   // checked against next frame
+            if (rbn[R_WRA] != null) { rDiagSet = rbn[R_WRA].localRotation; rDiagHas = true; }   // checked against next frame
             TailSim(dt);
         }
 
@@ -352,7 +352,7 @@ namespace GraveyardMod
             {
                 // The best distance starts at the sphere radius, so only contacts closer than 0.5
                 // m can be picked.
-                Vector3 hit = tp[6]; float cnt = 0.5f;
+                Vector3 hit = tp[N - 1]; float cnt = 0.5f;
                 Il2CppArrayBase<Collider> cols = Physics.OverlapSphere(hit, 0.5f, -1,
                     QueryTriggerInteraction.Ignore);
                 for (int i = 0; i < cols.Length; i++)
@@ -394,7 +394,7 @@ namespace GraveyardMod
                 if (i == 5) tRestL[6] = foreL.InverseTransformPoint(b);
             }
             // Setting the current and previous points equal starts every point with zero velocity.
-            for (int i = 0; i < 7; i++) tpp[i] = tp[i] = foreL.TransformPoint(tRestL[i]);   // joints 0‥5 + tip
+            for (int i = 0; i < N; i++) tpp[i] = tp[i] = foreL.TransformPoint(tRestL[i]);   // joints 0‥5 + tip
 
             Vector3 ax = RestDirInBone("LeftArm_Tendrils", "GY_Tendril_6", Vector3.up),
                     so = Vector3.Cross(tDir[5], ax);
@@ -465,13 +465,13 @@ namespace GraveyardMod
         void ToggleTendrilReady()
         {
             if (tm == TM.Idle)
-            { tm = TM.Ready; Buzz(LC, 0.15f, 0.6f); Sfx("t_ready", tp[6], 0.8f, 1f); SpawnFX("FX_SoulAbsorb", tp[6], Quaternion.identity, 2); }
+            { tm = TM.Ready; Buzz(LC, 0.15f, 0.6f); Sfx("t_ready", tp[N - 1], 0.8f, 1f); SpawnFX("FX_SoulAbsorb", tp[N - 1], Quaternion.identity, 2); }
             else
             {
                 if (tm == TM.Grab) EndGrab(false);
                 if (tm == TM.Fan) StopFan();
                 tm = TM.Idle; tStretchT = 1f; Buzz(LC, 0.08f, 0.3f);
-                Sfx("t_release", tp[6], 0.45f, 0.8f);
+                Sfx("t_release", tp[N - 1], 0.45f, 0.8f);
             }
         }
 

@@ -79,14 +79,14 @@ public partial class GYMod : MelonLoader.MelonMod
                 tGlowTarget = 1.4f;
                 break;
             case TM.Fan:
-                fanSpeed = Mathf.MoveTowards(fanSpeed, TRANGE, dt * 45f);
+                fanSpeed = Mathf.MoveTowards(fanSpeed, 26f, dt * 45f);
                 float f0 = fanAng; fanAng += fanSpeed * dt;
                 // Each crossing of a multiple of PI in fanAng fires one haptic tick and one
                 // whoosh, so ticks come twice per turn and get denser as fanSpeed ramps toward
-                // TRANGE; volume and pitch scale with the same fraction.
-                if (Mathf.Floor(f0 / Mathf.PI) != Mathf.Floor(fanAng / Mathf.PI)) { Buzz(LC, 0.02f, 0.12f); Sfx("t_fan", handL.position, 0.25f + 0.35f * (fanSpeed / TRANGE), 0.7f + 0.45f * (fanSpeed / TRANGE)); }
+                // 26; volume and pitch scale with the same fraction.
+                if (Mathf.Floor(f0 / Mathf.PI) != Mathf.Floor(fanAng / Mathf.PI)) { Buzz(LC, 0.02f, 0.12f); Sfx("t_fan", handL.position, 0.25f + 0.35f * (fanSpeed / 26f), 0.7f + 0.45f * (fanSpeed / 26f)); }
 
-                tGlowTarget = MW;
+                tGlowTarget = 2.4f;
                 tStretchT = 1.3f;
                 break;
             default: // idle: scan for hand grips, pulse resting
@@ -182,7 +182,7 @@ public partial class GYMod : MelonLoader.MelonMod
                 clawOpenT = liveK * (hCand != null ? 1.25f : 0.14f + 0.12f * Mathf.Sin(now * 2.3f));
                 break;
             case TM.Ready:
-                float br = 1f + 0.07f * Mathf.Sin(now * MW);
+                float br = 1f + 0.07f * Mathf.Sin(now * 2.4f);
                 Vector3 rd = AimDirL();
                 for (int i = 0; i < N; i++)
                 {

@@ -48,8 +48,8 @@ namespace GraveyardMod
                 if (GYMod.pHub != null && !GYMod.pHub.Value) return;
                 // Both the startup and menu level references point to the same crate, so startup
                 // lands in the hub.
-                __instance.VoidG114CrateRef = new LevelCrateReference("c2534c5a-6b79-40ec-8e98-e58c5363656e");
-                __instance.MenuHollowCrateRef = new LevelCrateReference("c2534c5a-6b79-40ec-8e98-e58c5363656e");
+                __instance.VoidG114CrateRef = new LevelCrateReference(GYMod.HUB);
+                __instance.MenuHollowCrateRef = new LevelCrateReference(GYMod.HUB);
                 MelonLogger.Msg("[Graveyard] Booting straight into the BONELAB Hub");
             }
             catch (Exception e) { MelonLogger.Error("[Graveyard] hub skip failed: " + e); }
@@ -160,8 +160,8 @@ namespace GraveyardMod
         readonly Vector3[] tDir = new Vector3[6];
         readonly Vector3[] tRestLP = new Vector3[6];
         readonly float[] tLen = new float[6], tCur = new float[6];
-        readonly float[] tCum = new float[7];
-        readonly Vector3[] tp = new Vector3[7], tpp = new Vector3[7], tRestL = new Vector3[7], tTgt = new Vector3[7];
+        readonly float[] tCum = new float[N];
+        readonly Vector3[] tp = new Vector3[N], tpp = new Vector3[N], tRestL = new Vector3[N], tTgt = new Vector3[N];
         readonly Transform[] claws = new Transform[3];
         readonly Vector3[] clawAx = new Vector3[3];
         readonly Quaternion[] clawRest = new Quaternion[3];
@@ -383,14 +383,14 @@ namespace GraveyardMod
                     AudioSource s = sfxPool[i];
                     if (s != null && !s.isPlaying) { src = s; break; }
                 }
-                // Reuses an idle source first. Otherwise it adds a new one up to R_SHR sources,
+                // Reuses an idle source first. Otherwise it adds a new one up to 14 sources,
                 // and after that it cuts off the next source in round-robin order.
                 if (src == null)
                 {
                     // Sources destroyed elsewhere are dropped, so the count and the modulo below
                     // see only live entries.
                     sfxPool.RemoveAll(x => x == null);
-                    if (sfxPool.Count < R_SHR)
+                    if (sfxPool.Count < 14)
                     {
                         GameObject go = new GameObject("GY_Snd");
                         spawned.Add(go);
