@@ -298,23 +298,23 @@ namespace GraveyardMod
                 break;
             case 1:
                 if (!hasTendrils) { Skip("tendril grab", 3); Skip("tendril throw", 4); Skip("fan", 5); break; }
-                if (tm == TM.Idle) ToggleTendrilReady();
+                if (tm == TendrilMode.Idle) ToggleTendrilReady();
                 BeginGrab(dbgCube, dbgCube.worldCenterOfMass);
-                Check("tendril grab", tm == TM.Grab && gJoint != null, "tm=" + tm, 2);
+                Check("tendril grab", tm == TendrilMode.Grab && gJoint != null, "tm=" + tm, 2);
                 break;
             case 2:
                 if (t < 0.5f) return;
                 EndGrab(true);
-                Check("tendril throw", tm == TM.Ready, "tm=" + tm, 3);
+                Check("tendril throw", tm == TendrilMode.Ready, "tm=" + tm, 3);
                 break;
             case 3:
-                if (first && tm != TM.Fan) ToggleFan();
+                if (first && tm != TendrilMode.Fan) ToggleFan();
                 if (t < 0.5f) return;
                 Check("fan on", shieldGO != null && shieldGO.activeSelf, "shield=" + (shieldGO != null), 4);
                 break;
             case 4:
-                if (tm == TM.Fan) ToggleFan();
-                if (tm != TM.Idle) ToggleTendrilReady();
+                if (tm == TendrilMode.Fan) ToggleFan();
+                if (tm != TendrilMode.Idle) ToggleTendrilReady();
                 Check("fan off", shieldGO == null || !shieldGO.activeSelf, "shield shown", 5);
                 break;
             case 5:
@@ -337,10 +337,10 @@ namespace GraveyardMod
                 {
                     ForgetTarget();
                     rTgt = dbgBall; rBrainT = null; rNpc = false; rStart = rPos; reemReady = false;
-                    Enter(RS.Swoop);
+                    Enter(ReemState.Swoop);
                 }
-                if (rs != RS.Present && t < 12f) return;
-                Check("companion fetch", rs == RS.Present, "state=" + rs, 9);
+                if (rs != ReemState.Present && t < 12f) return;
+                Check("companion fetch", rs == ReemState.Present, "state=" + rs, 9);
                 break;
             case 9:
                 KillTestBodies();

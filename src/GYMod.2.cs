@@ -98,11 +98,11 @@ namespace GraveyardMod
         private void Setup(Il2CppSLZ.VRMK.Avatar av)
         {
             root = av.transform;
-            B.Clear();
+            boneByName.Clear();
             // The lookup keeps the first transform for each name, so duplicate bone names resolve
             // to whichever appears first in hierarchy order.
             foreach (var t in root.GetComponentsInChildren<Transform>(true))
-                if (!B.ContainsKey(t.name)) B[t.name] = t;
+                if (!boneByName.ContainsKey(t.name)) boneByName[t.name] = t;
             fxRoot = Bn("GY_FX");
             hasTendrils = Bn("LeftArm_Tendrils") != null && Bn("GY_Tendril_1") != null;
             hasReem = Bn("Reem_Root") != null && Bn("Reem") != null;
@@ -151,7 +151,7 @@ namespace GraveyardMod
             foreach (var g in spawned) { try { if (g != null) UnityEngine.Object.Destroy(g); } catch { } }
             spawned.Clear();
             root = null; fxRoot = null;
-            B.Clear();
+            boneByName.Clear();
         }
 
         public GameObject SpawnFX(string name, Vector3 pos, Quaternion rot, float life)
@@ -491,7 +491,7 @@ namespace GraveyardMod
             {
                 if (dtB.Feed(rc.GetBButtonDown(), now, 0.42f)) ToggleReemReady();
                 bool trigR = rc.GetPrimaryInteractionButtonAxis() > 0.55f;
-                if (trigR && !rTrig && reemReady && rs == RS.Follow) ReemStrike();
+                if (trigR && !rTrig && reemReady && rs == ReemState.Follow) ReemStrike();
                 rTrig = trigR;
             }
         }
@@ -500,7 +500,7 @@ namespace GraveyardMod
         private void ShaderSafety()
         {
             Shader unlitRef = null;
-            int removed = 0, switched = 0, mats = 0;
+            int unsupported = 0, switched = 0, mats = 0;
 
             // pass 1: gather & find supported unlit reference
             var list = new List<Material>();
@@ -524,7 +524,7 @@ namespace GraveyardMod
                 var s = m.shader;
                 bool bad = s == null || !s.isSupported || s.name.Contains("Error");
                 if (!bad) continue;
-                removed++;
+                unsupported++;
                 if (unlitRef == null) continue;
                 // Base color is carried over so a replaced material keeps its tint.
                 Color c = m.HasProperty("_BaseColor") ? m.GetColor("_BaseColor") : Color.white;
@@ -532,7 +532,7 @@ namespace GraveyardMod
                 m.SetColor("_BaseColor", c);
                 switched++;
             }
-            LoggerInstance.Msg("[Shaders] materials=" + mats + " unsupported=" + removed + " switched=" + switched);
+            LoggerInstance.Msg("[Shaders] materials=" + mats + " unsupported=" + unsupported + " switched=" + switched);
         }
 
         // ==== Original materials + classified glow kinds ====

@@ -101,7 +101,7 @@ namespace GraveyardMod {
                 // Shots are taken while the companion is out of Follow or readied; otherwise only
                 // in the window 10 to 12.2 s after recWornT, at a slower 0.5 s spacing instead of
                 // 0.22 s, up to 110 shots.
-                bool active = rs != RS.Follow || reemReady;
+                bool active = rs != ReemState.Follow || reemReady;
                 float t = now - recWornT;
                 if (active || (t > 10f && t < 12.2f)) {
                     recReemNext = now + (active ? 0.22f : 0.5f);
@@ -153,11 +153,11 @@ namespace GraveyardMod {
             // rHip is the root-to-sole distance with a floor of 0.2; 0.47 is the fallback and the
             // reference size that FollowPoint scales against.
             rHip = sole != null ? Mathf.Max(0.2f, Vector3.Distance(rootT.position, sole.position)) : 0.47f;
-            Transform handR = Bn("Reem_Hand_R"), handL = Bn("Reem_Hand_L"), tailEnd = Bn("Reem_Tail_End");
+            Transform reemHandR = Bn("Reem_Hand_R"), reemHandL = Bn("Reem_Hand_L"), tailEnd = Bn("Reem_Tail_End");
             // Hand offsets are stored in the local space of the arm bones so ReemHands can follow
             // the hands as the bones move.
-            if (rbn[R_FAR] != null) rHandLR = rbn[R_FAR].InverseTransformPoint(handR != null ? handR.position : root.TransformPoint(new Vector3(-1.265f, 3.78f, -0.623f)));
-            if (rbn[R_FAL] != null) rHandLL = rbn[R_FAL].InverseTransformPoint(handL != null ? handL.position : root.TransformPoint(new Vector3(-0.463f, 3.787f, -0.362f)));
+            if (rbn[R_FAR] != null) rHandLR = rbn[R_FAR].InverseTransformPoint(reemHandR != null ? reemHandR.position : root.TransformPoint(new Vector3(-1.265f, 3.78f, -0.623f)));
+            if (rbn[R_FAL] != null) rHandLL = rbn[R_FAL].InverseTransformPoint(reemHandL != null ? reemHandL.position : root.TransformPoint(new Vector3(-0.463f, 3.787f, -0.362f)));
             tailOK = true;
             // Tail simulation runs only if all four tail bones exist.
             for (int i = 0; i < 4; i++) if (rbn[R_T1 + i] == null) tailOK = false;
@@ -198,16 +198,16 @@ namespace GraveyardMod {
                     // Reading materials gives instanced copies, so the halo emission can be
                     // changed without touching the shared asset; the shared set is kept in
                     // reemOrig for teardown.
-                    var mats = reemSmr.materials;
-                    for (int i = 0; i < mats.Length; i++) {
-                        if (mats[i] != null && mats[i].name.StartsWith("REEM_Halo")) {
-                            rHaloMat = mats[i];
+                    var reemMats = reemSmr.materials;
+                    for (int i = 0; i < reemMats.Length; i++) {
+                        if (reemMats[i] != null && reemMats[i].name.StartsWith("REEM_Halo")) {
+                            rHaloMat = reemMats[i];
                             rHaloEm = rHaloMat.GetColor("_EmissionColor");
                         }
                     }
                 }
             }
-            rs = RS.Follow; reemReady = false;
+            rs = ReemState.Follow; reemReady = false;
             cFreq = 1.7f; cAmp = 26f;
             fYawInit = false;
             fEyeO = Bn("Reem_EyeOpen"); fEyeH = Bn("Reem_EyeHappy"); fEyeB = Bn("Reem_EyeBlink");
@@ -232,7 +232,7 @@ namespace GraveyardMod {
             rPivot = null;
             KillGO(ref rAura); KillGO(ref rTrail); KillGO(ref rReticle);
             try { if (reemSmr != null && reemOrig != null) reemSmr.sharedMaterials = reemOrig; } catch { }
-            reemReady = false; rs = RS.Follow;
+            reemReady = false; rs = ReemState.Follow;
             rbn = null;
         }
         // ---- player-relative frame ----
@@ -280,7 +280,7 @@ namespace GraveyardMod {
         // ---- target management ----
         Vector3 TargetPos() { return rBrainT != null ? NpcPos(rBrainT) + Vector3.up * 0.2f : (rTgt != null ? rTgt.worldCenterOfMass : rPos); }
         // ---- state machine ----
-        void Enter(RS s) { rs = s; rsT = 0f; }
+        void Enter(ReemState s) { rs = s; rsT = 0f; }
         bool GroundBelow(Vector3 p, out float y) {
             y = p.y - 50f; bool f = false; float b = float.MaxValue;
             // The ray starts half a unit above the point so ground at the point's own height is
@@ -337,7 +337,7 @@ namespace GraveyardMod {
         }
         void ToggleReemReady() {
             // Readying only toggles while following, so it cannot interrupt a swoop or carry.
-            if (rs != RS.Follow) return;
+            if (rs != ReemState.Follow) return;
             reemReady = !reemReady;
             Sfx("r_ready", rPos, reemReady ? 0.8f : 0.4f, reemReady ? 1f : 0.8f);
             readyFlash = reemReady ? 1f : 0f;
@@ -347,7 +347,7 @@ namespace GraveyardMod {
             if (!PickReemTarget(out var t, out var brain)) { Buzz(RC, 0.05f, 0.25f); return; }
             rTgt = t; rBrainT = brain; rStart = rPos; reemReady = false; readyFlash = 1f;
             rNpc = brain != null;
-            Enter(RS.Swoop); Sfx("r_whoosh", rPos, 1f, 1f);
+            Enter(ReemState.Swoop); Sfx("r_whoosh", rPos, 1f, 1f);
             Vector3 d = TargetPos() - rPos;
             // The current velocity is bent 60 percent toward a 7 unit/s launch at the target.
             if (d.sqrMagnitude > 0.01f) rVel = Vector3.Lerp(rVel, d.normalized * 7f, 0.6f);
@@ -404,7 +404,7 @@ namespace GraveyardMod {
             // follows smoothly.
             rAnchorRb.MovePosition(want);
         }
-        // is the player's RIGHT hand holding this body (or the companion's brain)?
+        // is the player's RIGHT hand holding this body (or the NPC the tendril holds)?
         bool PlayerHoldsRight(Rigidbody rb) {
             if (rb == null) return false;
             try {
@@ -433,7 +433,7 @@ namespace GraveyardMod {
             } catch { }
             return false;
         }
-        // critically-damped spring
+        // damped spring
         static void Spr(ref float c, ref float v, float t, float w, float z, float dt) {
             // Semi-implicit Euler: velocity is updated first, then position from the new velocity.
             // z of 1 gives critical damping.

@@ -32,7 +32,7 @@ namespace GraveyardMod
 
             switch (rs)
             {
-                case RS.Follow: {
+                case ReemState.Follow: {
                     Vector3 idleOff = new Vector3(Mathf.Sin(now * 0.37f) * 0.15f,
                         Mathf.Sin(now * 0.83f) * 0.06f, Mathf.Cos(now * 0.29f) * 0.12f);
                     if (reemReady) Fly(follow + hf * 0.9f + Vector3.up * 0.1f, 12f, 16f, 2.5f, dt);
@@ -104,8 +104,8 @@ namespace GraveyardMod
                     if (blinkT <= 0f) { blinkT = UnityEngine.Random.Range(2.5f, 5.5f); blinkHold = 0.13f; }
                     break;
                 }
-                case RS.Swoop: {
-                    if (rTgt == null) { Enter(RS.Return); break; }
+                case ReemState.Swoop: {
+                    if (rTgt == null) { Enter(ReemState.Return); break; }
                     Vector3 t = TargetPos() + (rNpc ? Vector3.zero : Vector3.up * 0.25f);
                     Vector3 delta = t - rPos; float dset = delta.magnitude;
                     // The third argument grows with time in the state, from 300 at entry to 560
@@ -135,21 +135,21 @@ namespace GraveyardMod
                             if (StaticRay(rPos + Vector3.up * 0.5f, Vector3.up, 14f, out hit))
                                 top = Mathf.Max(2.5f, hit - 1.5f);
                             rTop = rPos.y + top;
-                            Enter(RS.Climb);
+                            Enter(ReemState.Climb);
                         } else {
                             rHoldY = -0.02f;
                             CarryBegin();
                             SpawnFX("FX_Feathers", rPos, Quaternion.identity, 2f);
-                            Enter(RS.Arc);
+                            Enter(ReemState.Arc);
                         }
                         Sfx("r_pop", rPos, 0.9f, 1f);
                         Buzz(RC, 0.1f, 0.7f);
                         vSq += 3.5f;
-                    } else if (rsT > 6f) { ForgetTarget(); Enter(RS.Return); }
+                    } else if (rsT > 6f) { ForgetTarget(); Enter(ReemState.Return); }
                     break;
                 }
-                case RS.Arc: {
-                    if (rTgt == null) { Enter(RS.Return); break; }
+                case ReemState.Arc: {
+                    if (rTgt == null) { Enter(ReemState.Return); break; }
                     // where to set down: in front of the player, at arm's length
                     Vector3 hoff = new Vector3(hf.x, 0, hf.z);
                     // Falls back to world forward when the player looks straight up or down and
@@ -166,8 +166,8 @@ namespace GraveyardMod
                     if (!GroundBelow(standPt, out py)) py = root.position.y;
                     presentSpot = new Vector3(standPt.x, py, standPt.z);
                     groundY = py;
-                    Vector3 tp = presentSpot + Vector3.up * (rHip + 0.7f);
-                    Vector3 delta = tp - rPos;
+                    Vector3 goal = presentSpot + Vector3.up * (rHip + 0.7f);
+                    Vector3 delta = goal - rPos;
                     Vector3 hd = new Vector3(delta.x, 0, delta.z);
                     Vector3 hvel = new Vector3(rVel.x, 0, rVel.z);
                     // For the first 0.3 s he keeps his swoop momentum, steering along his own
@@ -205,14 +205,14 @@ namespace GraveyardMod
                     bool overshoot = (rsT > 0.5f && hd.magnitude < 0.3f + hv2.magnitude * (0.1f + Mathf.Max(0f, rPos.y - (groundY + rHip * 0.84f)) / 7.5f)
                         + hv2.magnitude * hv2.magnitude / 26f && hv2.sqrMagnitude > 0.01f && hd.sqrMagnitude > 0.01f
                         && Vector3.Dot(hv2.normalized, hd.normalized) > 0.97f);
-                    if (overshoot) { skidDown = false; Enter(RS.Skid); }
+                    if (overshoot) { skidDown = false; Enter(ReemState.Skid); }
                     // After 12 s he drops the carry and goes home.
-                    if (rsT > 12f) { ForgetTarget(); Enter(RS.Return); }
+                    if (rsT > 12f) { ForgetTarget(); Enter(ReemState.Return); }
                     break;
                 }
-                case RS.Skid: {
+                case ReemState.Skid: {
                     // If the target is lost mid-skid, the carry is ended before takeoff.
-                    if (rTgt == null) { CarryEnd(); Enter(RS.TakeOff); break; }
+                    if (rTgt == null) { CarryEnd(); Enter(ReemState.TakeOff); break; }
                     float standY = groundY + rHip * 0.84f;
                     Vector3 hv3 = new Vector3(rVel.x, 0, rVel.z);
                     if (!skidDown) {
@@ -275,11 +275,11 @@ namespace GraveyardMod
                         rHoldY = -0.03f;
                         AttachTarget(900f, 45f, false);
                         vBody += 320f;
-                        Enter(RS.Present);
+                        Enter(ReemState.Present);
                     }
                     break;
                 }
-                case RS.Present: {
+                case ReemState.Present: {
                     noMove = true; rVel = Vector3.zero; goalYaw = Yaw(head - rPos);
                     float bob = 0f;
                     rSnap = true; tTailA = 22; tTailF = 2.8f; tTailP = 8;
@@ -321,16 +321,16 @@ namespace GraveyardMod
                             Sfx("r_joy", rPos, 1f, 1f);
                             SpawnFX("FX_Feathers", rPos + Vector3.up * 0.5f, Quaternion.identity, 2f);
                             Buzz(RC, 0.1f, 0.5f); vSq += 3f;
-                            Enter(RS.Joy);
+                            Enter(ReemState.Joy);
                         } else {
                             ReemDropTarget(); rTgt = null; rBrainT = null;
                             Sfx("r_sad", rPos, 0.9f, 1f);
-                            Enter(RS.Sad);
+                            Enter(ReemState.Sad);
                         }
                     }
                     break;
                 }
-                case RS.Joy: {
+                case ReemState.Joy: {
                     noMove = true; rVel = Vector3.zero; goalYaw = Yaw(head - rPos);
                     exEyes = 1; exMouth = 1;
                     rSnap = true; tTailA = 28; tTailF = 3.6f; tTailP = 10;
@@ -354,11 +354,11 @@ namespace GraveyardMod
                     } else {
                         Sfx("r_boing", rPos, 0.9f, 1f);
                         rVel = Vector3.up * 8f; vSq += 7;
-                        Enter(RS.TakeOff);
+                        Enter(ReemState.TakeOff);
                     }
                     break;
                 }
-                case RS.Sad: {
+                case ReemState.Sad: {
                     noMove = true; rVel = Vector3.zero; rPos = standPos; goalYaw = Yaw(head - rPos);
                     exEyes = 2;
                     tTailA = 2f; tTailF = 0.5f; tTailP = -22;
@@ -367,10 +367,10 @@ namespace GraveyardMod
                     tBody = 20; tSq = 0.94f; tHeadDown = 35;
                     tCrouch = 0.25f + 0.08f * Mathf.Sin(rsT * 2);
                     lookAtPlayer = false;
-                    if (rsT > 1.8f) Enter(RS.TakeOff);
+                    if (rsT > 1.8f) Enter(ReemState.TakeOff);
                     break;
                 }
-                case RS.TakeOff: {
+                case ReemState.TakeOff: {
                     // Launches only on the first ticks of the state. If Joy already set 8 m/s
                     // upward, rVel.y is above 0.5, so the boing does not play twice.
                     if (rsT < 0.05f && rVel.y < 0.5f) { rVel = Vector3.up * 8f; Sfx("r_boing", rPos, 0.8f, 1f); vSq += 6f; }
@@ -383,23 +383,23 @@ namespace GraveyardMod
                     tBody = 0;
                     exEyes = 1; exMouth = 1;
                     goalYaw = Yaw(head - rPos);
-                    if (rsT > 0.6f) Enter(RS.Return);
+                    if (rsT > 0.6f) Enter(ReemState.Return);
                     break;
                 }
-                case RS.Return: {
+                case ReemState.Return: {
                     Fly(follow, 14f, 18f, 2.2f, dt);
                     flap = n > 3f || Mathf.Abs(rVel.y) > 2f;
                     goalYaw = (n > 1.6f) ? Yaw(rVel) : Yaw(hf);
                     Pose(4f, 34f, 2.4f, 15f, 0.1f, 0f);
                     Body(-14, -74, 10, 0, 25, 0.3f, 0);
                     float back = (rPos - follow).magnitude;
-                    if (back < 0.6f && rsT > 0.4f) Enter(RS.Follow);
-                    if (rsT > 8f) { rPos = follow; rVel = Vector3.zero; Enter(RS.Follow); }
+                    if (back < 0.6f && rsT > 0.4f) Enter(ReemState.Follow);
+                    if (rsT > 8f) { rPos = follow; rVel = Vector3.zero; Enter(ReemState.Follow); }
                     break;
                 }
                 // ---- climb to the top, throw, then fall fast -----------------
-                case RS.Climb: {
-                    if (rTgt == null) { Enter(RS.Coast); break; }
+                case ReemState.Climb: {
+                    if (rTgt == null) { Enter(ReemState.Coast); break; }
                     // The climb turns from forward to near-vertical over the first 0.7 s.
                     float q = Mathf.Clamp01(rsT / 0.7f);
                     Vector3 forward = new Vector3(rVel.x, 0, rVel.z);
@@ -424,10 +424,10 @@ namespace GraveyardMod
                     rLookSet = true; rLookAt = rPos + Vector3.up * 8f + forward.normalized * 2f;
                     rHoldY = -0.45f;
                     // The 2.8 s limit throws even if the ceiling-based top is never reached.
-                    if (rPos.y >= rTop || rsT > 2.8f) Enter(RS.Throw);
+                    if (rPos.y >= rTop || rsT > 2.8f) Enter(ReemState.Throw);
                     break;
                 }
-                case RS.Throw: {
+                case ReemState.Throw: {
                     // a tiny hover to plant the throw, then one clean snap
                     rVel = Vector3.MoveTowards(rVel, Vector3.up * 3f, 14f * dt);
                     lookAtPlayer = false; noAlign = true; rSnap = true;
@@ -464,11 +464,11 @@ namespace GraveyardMod
                         // Cleanup if the throw never ran, for example when the joint was already
                         // gone.
                         if (rTgt != null || rJoint != null) ForgetTarget();
-                        Enter(RS.Coast);
+                        Enter(ReemState.Coast);
                     }
                     break;
                 }
-                case RS.Coast: {
+                case ReemState.Coast: {
                     // ease down after the throw, keeping the forward he had
                     rVel += Physics.gravity * (0.55f * dt);
                     rVel.x *= 1f - 1.5f * dt; rVel.z *= 1f - 1.5f * dt;
@@ -480,10 +480,10 @@ namespace GraveyardMod
                     exEyes = 1; exMouth = 1;
                     goalYaw = Yaw(head - rPos);
                     // Dives once falling faster than 1.2 m/s, or after 3 s.
-                    if (rVel.y < -1.2f || rsT > 3f) { Sfx("r_dive", rPos, 0.9f, 1f); Enter(RS.Dive); }
+                    if (rVel.y < -1.2f || rsT > 3f) { Sfx("r_dive", rPos, 0.9f, 1f); Enter(ReemState.Dive); }
                     break;
                 }
-                case RS.Dive: {
+                case ReemState.Dive: {
                     // fold, turn to the dive, headlong down at the player
                     rVel += Physics.gravity * (1.7f * dt);
                     // Fall speed is held to 32 m/s.
@@ -509,11 +509,11 @@ namespace GraveyardMod
                         Sfx("r_whoosh", rPos, 1f, 1f);
                         SpawnFX("FX_Feathers", rPos, Quaternion.identity, 2f);
                         vSq += 4f;
-                        Enter(RS.Glide);
+                        Enter(ReemState.Glide);
                     }
                     break;
                 }
-                case RS.Glide: {
+                case ReemState.Glide: {
                     // pull out low and head back to the player
                     float ground;
                     if (GroundBelow(rPos, out ground)) groundY = ground;
@@ -537,7 +537,7 @@ namespace GraveyardMod
                     // regardless.
                     if ((hd.magnitude < 2.6f && rsT > 0.45f) || rsT > 5f) {
                         Sfx("r_chirp", rPos, 0.5f, 1.2f);
-                        Enter(RS.Return);
+                        Enter(ReemState.Return);
                     }
                     break;
                 }
@@ -556,7 +556,7 @@ namespace GraveyardMod
             rLv = noMove ? Vector3.zero : rel;
             float targPitch = noMove ? 0f : (noAlign ? 0f : Mathf.Clamp(rel.z * 4f, -12f, 42f)) + pitchAdd;
             // Glide eases pitch faster so the pull-out reads sharply.
-            rPitch = Ease(rPitch, targPitch, rs == RS.Glide ? 9f : 5f, dt);
+            rPitch = Ease(rPitch, targPitch, rs == ReemState.Glide ? 9f : 5f, dt);
             float targRoll = noMove ? 0f
                 : Mathf.Clamp((-acc.x * 2.2f - rel.x * 2f) * rollMul, -50f, 50f);
             rRoll = Ease(rRoll, targRoll, 4f, dt);
@@ -575,7 +575,7 @@ namespace GraveyardMod
             float wing = noMove ? 0f : 0.05f * (cAmp / 30f) * Mathf.Sin(2f * Mathf.PI * Warp(wPh) - 0.6f);
             // While squashed on the ground, he sinks by the lost height plus part of the crouch,
             // so his feet stay planted.
-            float landSink = (noMove || (rs == RS.Skid && skidDown))
+            float landSink = (noMove || (rs == ReemState.Skid && skidDown))
                 ? -rHip * (1f - cSq + 0.13f * Mathf.Clamp01(cCrouch)) : 0f;
             rPivot.position = rPos + Vector3.up * (wing + landSink);
             rPivot.rotation = Quaternion.Euler(0f, rYaw, 0f) * Quaternion.Euler(rPitch, 0f, rRoll);

@@ -37,7 +37,7 @@ namespace GraveyardMod
         void AnimateReem(float dt, Vector3 playerHead)
         {
             // ---- time-varying targets ----
-            float stiff = rSnap ? 24f : 13f;               // snappier blending during barrel rolls
+            float stiff = rSnap ? 24f : 13f;               // snappier blending when the state asks for a snap
             float sd    = rSnap ? 0.42f : 0.62f;
             // Exponential smoothing that does not depend on frame rate. At dt = 1/60 and rate 6,
             // about 1 − e^−0.1 ≈ 9.5% of the gap is closed each frame.
@@ -89,16 +89,16 @@ namespace GraveyardMod
 
             // ---- wing strokes: rotate the wing bones about the pivot's own axes ----
             // Warp() puts the slow part of the stroke in its second half.
-            float sap = Warp(wPh), sapPrev = Warp(wPh - 0.1f);
-            float mid   = cMid + cAmp * Mathf.Cos(2 * Mathf.PI * sap);
-            float sweep = cSweep + 0.25f * cAmp * Mathf.Sin(2 * Mathf.PI * sap);
-            float dlo  = -0.45f * cAmp * Mathf.Cos(2 * Mathf.PI * sapPrev) - 10 * cFold;
-            float dofn = -35f * cFold + 6 * Mathf.Sin(2 * Mathf.PI * sapPrev);
+            float stroke = Warp(wPh), strokeLag = Warp(wPh - 0.1f);
+            float mid   = cMid + cAmp * Mathf.Cos(2 * Mathf.PI * stroke);
+            float sweep = cSweep + 0.25f * cAmp * Mathf.Sin(2 * Mathf.PI * stroke);
+            float wristMid  = -0.45f * cAmp * Mathf.Cos(2 * Mathf.PI * strokeLag) - 10 * cFold;
+            float wristSweep = -35f * cFold + 6 * Mathf.Sin(2 * Mathf.PI * strokeLag);
             // clap: lock the whole stroke at the peak, hands pulled down to the chest → 'GO!'
             sweep = Mathf.Lerp(sweep, -60f, cWrap);
             mid   = Mathf.Lerp(mid,    -5f, cWrap);
-            dofn  = Mathf.Lerp(dofn,  -55f, cWrap);
-            dlo   = Mathf.Lerp(dlo,    5f, cWrap);
+            wristSweep  = Mathf.Lerp(wristSweep,  -55f, cWrap);
+            wristMid   = Mathf.Lerp(wristMid,    5f, cWrap);
 
             // diagnostic: report once whether something else moved the wing bone between frames
             if (rDiagN < 3 && rDiagHas && rbn[R_WRA] != null)
@@ -116,42 +116,42 @@ namespace GraveyardMod
             // this, the += on position would pile up frame after frame.
             if (rbn[R_HALO] != null) rbn[R_HALO].localPosition = rHaloLP;
 
-            Vector3 pUp = Vector3.up, fwd = Vector3.forward, so = Vector3.right;
+            Vector3 pUp = Vector3.up, fwd = Vector3.forward, side = Vector3.right;
             float bob = Mathf.Sin(now * 2.1f);
-            RRot(R_BODY, Quaternion.AngleAxis(cBody + 2f*bob + 12f*Mathf.Clamp01(cCrouch), so) * Quaternion.AngleAxis(3f * Mathf.Sin(now * 1.1f) + cRock * sNow, fwd));
+            RRot(R_BODY, Quaternion.AngleAxis(cBody + 2f*bob + 12f*Mathf.Clamp01(cCrouch), side) * Quaternion.AngleAxis(3f * Mathf.Sin(now * 1.1f) + cRock * sNow, fwd));
 
             // ---- head / neck: aimed so he watches what he's doing ----
             // Generic Look (rLookSet) wins, then lookAtPlayer keeps his eyes on you, then the
             // reticle point while following, otherwise his current target.
-            Vector3 lookAt = rLookSet ? rLookAt : lookAtPlayer ? playerHead : (rs == RS.Follow ? aimPointR : TargetPos());
+            Vector3 lookAt = rLookSet ? rLookAt : lookAtPlayer ? playerHead : (rs == ReemState.Follow ? aimPointR : TargetPos());
             if (rbn[R_HEAD] != null)
             {
                 // The look direction is expressed in pivot space, so yaw and pitch are measured
                 // relative to the body, not the world.
                 Vector3 wd = Quaternion.Inverse(rPivot.rotation) * (lookAt - rbn[R_HEAD].position);
-                float ty = Mathf.Clamp(Mathf.Atan2(wd.x, wd.z) * Mathf.Rad2Deg, -70f, 70f);       // turn
-                float tp = Mathf.Clamp(-Mathf.Atan2(wd.y, new Vector2(wd.x, wd.z).magnitude) * Mathf.Rad2Deg, -50f, 40f); // pitch
-                if (cWrap > 0.5f) { ty = 0f; tp = 20f; }     // clap: eyes down on his own chest
+                float yaw = Mathf.Clamp(Mathf.Atan2(wd.x, wd.z) * Mathf.Rad2Deg, -70f, 70f);       // turn
+                float pitch = Mathf.Clamp(-Mathf.Atan2(wd.y, new Vector2(wd.x, wd.z).magnitude) * Mathf.Rad2Deg, -50f, 40f); // pitch
+                if (cWrap > 0.5f) { yaw = 0f; pitch = 20f; }     // clap: eyes down on his own chest
                 // Yaw uses LerpAngle so it blends the short way across ±180°. Pitch is clamped to
                 // a narrow range, so a plain Lerp is enough.
-                rLookYaw = Mathf.LerpAngle(rLookYaw, ty, 1f - Mathf.Exp(-7f * dt));
-                rLookPit = Mathf.Lerp(rLookPit, tp, 1f - Mathf.Exp(-7f * dt));
+                rLookYaw = Mathf.LerpAngle(rLookYaw, yaw, 1f - Mathf.Exp(-7f * dt));
+                rLookPit = Mathf.Lerp(rLookPit, pitch, 1f - Mathf.Exp(-7f * dt));
             }
             float pit = rLookPit + cHeadDown + 5f * cStomp * Mathf.Abs(sNow);
             // The neck takes 35% of the look and the head takes 65%, so together they
             // turn by the full yaw and pitch.
-            RRot(R_NECK, Quaternion.AngleAxis(rLookYaw * 0.35f, pUp) * Quaternion.AngleAxis(pit * 0.35f, so));
-            RRot(R_HEAD, Quaternion.AngleAxis(rLookYaw*0.65f, pUp) * Quaternion.AngleAxis(pit*0.65f + 2*bob, so) * Quaternion.AngleAxis(cTilt + 3f * Mathf.Sin(now * 0.7f), fwd));
+            RRot(R_NECK, Quaternion.AngleAxis(rLookYaw * 0.35f, pUp) * Quaternion.AngleAxis(pit * 0.35f, side));
+            RRot(R_HEAD, Quaternion.AngleAxis(rLookYaw*0.65f, pUp) * Quaternion.AngleAxis(pit*0.65f + 2*bob, side) * Quaternion.AngleAxis(cTilt + 3f * Mathf.Sin(now * 0.7f), fwd));
 
             RRot(R_WRA, Quaternion.AngleAxis(sweep, pUp) * Quaternion.AngleAxis(mid, fwd));          // shoulder
-            RRot(R_WWA, Quaternion.AngleAxis(dofn, pUp) * Quaternion.AngleAxis(dlo, fwd));
+            RRot(R_WWA, Quaternion.AngleAxis(wristSweep, pUp) * Quaternion.AngleAxis(wristMid, fwd));
 
             // mirrored wing
             RRot(R_WRB, Quaternion.AngleAxis(-sweep, pUp) * Quaternion.AngleAxis(-mid, fwd));
-            RRot(R_WWB, Quaternion.AngleAxis(-dofn, pUp) * Quaternion.AngleAxis(-dlo, fwd));
+            RRot(R_WWB, Quaternion.AngleAxis(-wristSweep, pUp) * Quaternion.AngleAxis(-wristMid, fwd));
 
             // arms: idle sway plus the pump beat; cWave blends the right arm into a wave
-            float sway = 4f * Mathf.Sin(now * 1.3f) - legSwing * 0.3f + 3f * (cAmp / 30f) * Mathf.Sin(2 * Mathf.PI * sap - 1.2f);
+            float sway = 4f * Mathf.Sin(now * 1.3f) - legSwing * 0.3f + 3f * (cAmp / 30f) * Mathf.Sin(2 * Mathf.PI * stroke - 1.2f);
             float pump = cPump * sNow;
             RRot(R_UAR, Quaternion.AngleAxis(Mathf.Lerp(cArmFwd, 22f, cWave), pUp) * Quaternion.AngleAxis(-(Mathf.Lerp(cArmRaise + pump, 58f, cWave) + sway), fwd));
             RRot(R_FAR, Quaternion.AngleAxis(Mathf.Lerp(cElbow + Mathf.Max(0, pump), 55f + 32f * Mathf.Sin(now * 13f), cWave), pUp));
@@ -163,11 +163,11 @@ namespace GraveyardMod
             // Each leg's stomp term uses one sign of sNow (this one positive, the other leg
             // negative), so the legs stamp on alternate half-cycles.
             float trail = cLegTrail + legSwing + kickA * Mathf.Sin(now * 2.6f) - 50f*Mathf.Max(0, cLegTuck + cSplit) - 30f * Mathf.Clamp01(cCrouch) - 62f*Mathf.Max(0, cStomp * Mathf.Max(0, sNow));
-            RRot(R_THR, Quaternion.AngleAxis(trail, so) * Quaternion.AngleAxis(4f * Mathf.Max(0, cLegTuck + cSplit), fwd));
-            RRot(R_SHR, Quaternion.AngleAxis(10f*(1f - Mathf.Clamp01(cCrouch)) + 6f*kickA*0.1f*Mathf.Sin(now*2.6f+0.8f) + 80f * Mathf.Max(0, cLegTuck + cSplit) + 60f * Mathf.Clamp01(cCrouch) + 85f * Mathf.Max(0, cStomp * Mathf.Max(0, sNow)), so));
+            RRot(R_THR, Quaternion.AngleAxis(trail, side) * Quaternion.AngleAxis(4f * Mathf.Max(0, cLegTuck + cSplit), fwd));
+            RRot(R_SHR, Quaternion.AngleAxis(10f*(1f - Mathf.Clamp01(cCrouch)) + 6f*kickA*0.1f*Mathf.Sin(now*2.6f+0.8f) + 80f * Mathf.Max(0, cLegTuck + cSplit) + 60f * Mathf.Clamp01(cCrouch) + 85f * Mathf.Max(0, cStomp * Mathf.Max(0, sNow)), side));
             float trail2 = cLegTrail + legSwing + kickA * Mathf.Sin(now * 2.6f + 2.2f) - 50f*Mathf.Max(0, cLegTuck - cSplit) - 30f * Mathf.Clamp01(cCrouch) - 62f*Mathf.Max(0, cStomp * Mathf.Max(0, -sNow));
-            RRot(R_THL, Quaternion.AngleAxis(trail2, so) * Quaternion.AngleAxis(-4f * Mathf.Max(0, cLegTuck - cSplit), fwd));
-            RRot(R_SHL, Quaternion.AngleAxis(10f*(1f - Mathf.Clamp01(cCrouch)) + 6f*kickA*0.1f*Mathf.Sin(now*2.6f+3f) + 80f * Mathf.Max(0, cLegTuck - cSplit) + 60f * Mathf.Clamp01(cCrouch) + 85f * Mathf.Max(0, cStomp * Mathf.Max(0, -sNow)), so));
+            RRot(R_THL, Quaternion.AngleAxis(trail2, side) * Quaternion.AngleAxis(-4f * Mathf.Max(0, cLegTuck - cSplit), fwd));
+            RRot(R_SHL, Quaternion.AngleAxis(10f*(1f - Mathf.Clamp01(cCrouch)) + 6f*kickA*0.1f*Mathf.Sin(now*2.6f+3f) + 80f * Mathf.Max(0, cLegTuck - cSplit) + 60f * Mathf.Clamp01(cCrouch) + 85f * Mathf.Max(0, cStomp * Mathf.Max(0, -sNow)), side));
 
             // ---- halo: a small bob plus squash ----
             if (rbn[R_HALO] != null) rbn[R_HALO].position += rPivot.up * (0.03f * Mathf.Sin(now * 2.2f) + 0.05f * (cSq - 1f));
@@ -194,7 +194,7 @@ namespace GraveyardMod
             // Hard limits keep a sudden turn or a spring overshoot from folding the tail through
             // itself.
             tlX = Mathf.Clamp(tlX, -55f, 55f); tlY = Mathf.Clamp(tlY, -45f, 45f);
-            Vector3 pUp = Vector3.up, so = Vector3.right;
+            Vector3 pUp = Vector3.up, side = Vector3.right;
             for (int i = 0; i < 4; i++)
             {
                 // Each segment lags the previous one by 0.8 rad of phase.
@@ -205,7 +205,7 @@ namespace GraveyardMod
                 // Only the root segment carries the full pitch offset cTailP; the later segments
                 // carry 35% of it.
                 float b = cTailP*(i==0?1f:0.35f) + 0.3f*cTailA*(0.3f + 0.2f*i)*Mathf.Sin(ph*2f + 1f) + tlY*(0.2f+0.12f*i);
-                RRot(R_T1 + i, Quaternion.AngleAxis(a, pUp) * Quaternion.AngleAxis(b, so));
+                RRot(R_T1 + i, Quaternion.AngleAxis(a, pUp) * Quaternion.AngleAxis(b, side));
             }
         }
 
@@ -219,35 +219,35 @@ namespace GraveyardMod
                 rHaloEm * (1f + 1.8f*readyGlow + 3f*readyFlash + 0.2f*Mathf.Sin(now*3f)));
 
             // soul aura: full-body — only while actually doing something
-            bool active = reemReady || rs == RS.Swoop || rs == RS.Climb || rs == RS.Throw;
+            bool active = reemReady || rs == ReemState.Swoop || rs == ReemState.Climb || rs == ReemState.Throw;
             // worldPositionStays = true keeps the aura where it was spawned while it follows the
             // pivot from then on.
             if (active && rAura == null) { rAura = SpawnFX("FX_ReemAura", rPos, Quaternion.identity, 0); if (rAura != null) rAura.transform.SetParent(rPivot, true); }
             if (!active && rAura != null) KillGO(ref rAura);
 
             // trail: attached to the pivot only while moving, left to fade out when he stops
-            bool flying = rs == RS.Swoop || rs == RS.Dive || rs == RS.Glide || rs == RS.Arc || (rs == RS.Return && rVel.magnitude > 6);
+            bool flying = rs == ReemState.Swoop || rs == ReemState.Dive || rs == ReemState.Glide || rs == ReemState.Arc || (rs == ReemState.Return && rVel.magnitude > 6);
             if (flying && rTrail == null) { rTrail = SpawnFX("FX_ReemTrail", rPos, Quaternion.identity, 0); if (rTrail != null) rTrail.transform.SetParent(rPivot, true); }
             // Unparent with the world position kept, so the trail stays where he stopped and is
             // destroyed after 0.6 s. Any exception during this is swallowed.
             if (!flying && rTrail != null) { GameObject tr = rTrail; rTrail = null; try { tr.transform.SetParent(null, true); Object.Destroy(tr, 0.6f); } catch { } }
 
             // aim reticle: only in 'follow' mode while ready
-            bool held = reemReady && rs == RS.Follow;
+            bool held = reemReady && rs == ReemState.Follow;
             // When not held, the method returns here, so aimPointR keeps its last value.
             if (!held) { SetActive(rReticle, false); return; }
             if (rReticle == null) rReticle = SpawnFX("FX_Reticle", Vector3.zero, Quaternion.identity, 0);
             if (rReticle == null) return;
             Transform hand = Bn("RightHand");
             Vector3 from = hand != null ? hand.position : rPos;
-            Rigidbody tb; AIBrain tbr;
-            bool lockT = PickReemTarget(out tb, out tbr);   // crosshair sits on the target he's favouring
+            Rigidbody lockRb; AIBrain lockBrain;
+            bool locked = PickReemTarget(out lockRb, out lockBrain);   // crosshair sits on the target he's favouring
             Vector3 p; Vector3 n;
-            if (lockT)                                      // lock wins over the aim ray
+            if (locked)                                      // lock wins over the aim ray
             {
                 // The normal points from the target back toward the hand, so the reticle faces the
                 // thrower.
-                p = tbr != null ? NpcPos(tbr) + Vector3.up*0.2f : tb.worldCenterOfMass; n = (from - p).normalized;
+                p = lockBrain != null ? NpcPos(lockBrain) + Vector3.up*0.2f : lockRb.worldCenterOfMass; n = (from - p).normalized;
             }
             else if (AimCast(from, aim, 45f, 0.1f, out RaycastHit hit))
             { p = hit.point; n = hit.normal; }
@@ -258,10 +258,10 @@ namespace GraveyardMod
             rReticle.transform.position = p + n*0.03f;
             rReticle.transform.rotation = Quaternion.LookRotation(n) * Quaternion.Euler(0, 0, -now*120f);
             // Size grows with distance only past 20 m. At 40 m the factor is 2.
-            float sz = (lockT?0.8f:0.45f) * (1f + 0.1f*Mathf.Sin(now*10f)) * Mathf.Max(1f, Vector3.Distance(from, p) * 0.05f);
+            float sz = (locked?0.8f:0.45f) * (1f + 0.1f*Mathf.Sin(now*10f)) * Mathf.Max(1f, Vector3.Distance(from, p) * 0.05f);
             rReticle.transform.localScale = Vector3.one * sz;
             // pink on a locked creature, green on a locked prop, amber when it's just air and range
-            SetMatColor(rReticle, lockT ? (tbr != null ? new Color(1f,0.45f,0.65f,1f) : new Color(0.55f,1f,0.6f,1f)) : new Color(1f,0.8f,0.35f,0.6f));
+            SetMatColor(rReticle, locked ? (lockBrain != null ? new Color(1f,0.45f,0.65f,1f) : new Color(0.55f,1f,0.6f,1f)) : new Color(1f,0.8f,0.35f,0.6f));
         }
 
         // ---------------------------------------------------------------- drool strands ----------------------------------------------------------------
@@ -352,8 +352,8 @@ namespace GraveyardMod
             {
                 // The best distance starts at the sphere radius, so only contacts closer than 0.5
                 // m can be picked.
-                Vector3 hit = tp[N - 1]; float cnt = 0.5f;
-                Il2CppArrayBase<Collider> cols = Physics.OverlapSphere(hit, 0.5f, -1,
+                Vector3 tip = tp[N - 1]; float best = 0.5f;
+                Il2CppArrayBase<Collider> cols = Physics.OverlapSphere(tip, 0.5f, -1,
                     QueryTriggerInteraction.Ignore);
                 for (int i = 0; i < cols.Length; i++)
                 {
@@ -363,9 +363,9 @@ namespace GraveyardMod
                     // never pick his own shield
                     if (shieldGO != null && c.gameObject == shieldGO) continue;
                     // If reading the bounds throws, the centre of mass is used instead.
-                    Vector3 cClosest = rb.worldCenterOfMass; try { cClosest = c.bounds.ClosestPoint(hit); } catch { }
-                    float   d = Vector3.Distance(cClosest, hit);
-                    if (d < cnt) { cnt = d; hCand = rb; hCandPoint = cClosest; }
+                    Vector3 cClosest = rb.worldCenterOfMass; try { cClosest = c.bounds.ClosestPoint(tip); } catch { }
+                    float   d = Vector3.Distance(cClosest, tip);
+                    if (d < best) { best = d; hCand = rb; hCandPoint = cClosest; }
                 }
             }
             // short buzz when something first comes into reach
@@ -397,7 +397,7 @@ namespace GraveyardMod
             for (int i = 0; i < N; i++) tpp[i] = tp[i] = foreL.TransformPoint(tRestL[i]);   // joints 0‥5 + tip
 
             Vector3 ax = RestDirInBone("LeftArm_Tendrils", "GY_Tendril_6", Vector3.up),
-                    so = Vector3.Cross(tDir[5], ax);
+                    hinge = Vector3.Cross(tDir[5], ax);
             for (int i = 0; i < 3; i++) claws[i] = null;
             if (Bn("GY_TendrilClaw_3") != null)                               // three claws: each hinges away from the tendril axis
             {
@@ -422,9 +422,9 @@ namespace GraveyardMod
                     clawAx[i] = claws[i].parent.InverseTransformDirection(b);
                 }
             }
-            else if (so.sqrMagnitude > 1e-6f)
+            else if (hinge.sqrMagnitude > 1e-6f)
             {
-                so.Normalize();
+                hinge.Normalize();
                 for (int i = 0; i < 2; i++)
                 {
                     claws[i] = Bn("GY_TendrilClaw_" + (i + 1));
@@ -432,22 +432,22 @@ namespace GraveyardMod
                     clawRest[i] = claws[i].localRotation;
                     // In the two-claw case the claws hinge in opposite directions about the same
                     // axis.
-                    clawAx[i] = i == 0 ? so : -so;
+                    clawAx[i] = i == 0 ? hinge : -hinge;
                 }
             }
-            tm = TM.Idle; tGlowTarget = 0; clawOpen = 0; tStretch = 1; tStretchT = 1;
+            tm = TendrilMode.Idle; tGlowTarget = 0; clawOpen = 0; tStretch = 1; tStretchT = 1;
         }
 
         void TeardownTendrils()
         {
             // End the grab while tm still reads Grab, before the state is reset below.
-            if (tm == TM.Grab) EndGrab(false);
+            if (tm == TendrilMode.Grab) EndGrab(false);
             StopFan();
             if (shieldGO != null) { Object.Destroy(shieldGO); shieldGO = null; shieldRb = null; }
             KillGO(ref tReticle); KillGO(ref tAimLine); KillGO(ref tSmear); KillGO(ref tTrail);
             for (int i = 0; i < 6; i++) if (tb[i] != null) { tb[i].localRotation = tRest[i]; tb[i].localPosition = tRestLP[i]; }
             for (int i = 0; i < 3; i++) if (claws[i] != null) claws[i].localRotation = clawRest[i];
-            tm = TM.Idle; tGlowTarget = 0;
+            tm = TendrilMode.Idle; tGlowTarget = 0;
         }
 
         void EnsureTendrilFX()
@@ -464,13 +464,13 @@ namespace GraveyardMod
         // ---------------------------------------------------------------- input ----------------------------------------------------------------
         void ToggleTendrilReady()
         {
-            if (tm == TM.Idle)
-            { tm = TM.Ready; Buzz(LC, 0.15f, 0.6f); Sfx("t_ready", tp[N - 1], 0.8f, 1f); SpawnFX("FX_SoulAbsorb", tp[N - 1], Quaternion.identity, 2); }
+            if (tm == TendrilMode.Idle)
+            { tm = TendrilMode.Ready; Buzz(LC, 0.15f, 0.6f); Sfx("t_ready", tp[N - 1], 0.8f, 1f); SpawnFX("FX_SoulAbsorb", tp[N - 1], Quaternion.identity, 2); }
             else
             {
-                if (tm == TM.Grab) EndGrab(false);
-                if (tm == TM.Fan) StopFan();
-                tm = TM.Idle; tStretchT = 1f; Buzz(LC, 0.08f, 0.3f);
+                if (tm == TendrilMode.Grab) EndGrab(false);
+                if (tm == TendrilMode.Fan) StopFan();
+                tm = TendrilMode.Idle; tStretchT = 1f; Buzz(LC, 0.08f, 0.3f);
                 Sfx("t_release", tp[N - 1], 0.45f, 0.8f);
             }
         }
@@ -478,12 +478,12 @@ namespace GraveyardMod
         void ToggleFan()
         {
             // Leaving fan returns to the mode saved when the fan started.
-            if (tm == TM.Fan) { StopFan(); tm = tmBeforeFan; Buzz(LC, 0.10f, 0.4f); return; }
-            if (tm == TM.Grab) EndGrab(false);
+            if (tm == TendrilMode.Fan) { StopFan(); tm = tmBeforeFan; Buzz(LC, 0.10f, 0.4f); return; }
+            if (tm == TendrilMode.Grab) EndGrab(false);
             // Entering fan from Ready or Grab comes back to Ready, and entering from Idle comes
             // back to Idle.
-            tmBeforeFan = tm == TM.Idle ? TM.Idle : TM.Ready;   // fan over gripped returns to Ready, not Idle
-            tm = TM.Fan; fanSpeed = 0f;
+            tmBeforeFan = tm == TendrilMode.Idle ? TendrilMode.Idle : TendrilMode.Ready;   // fan over gripped returns to Ready, not Idle
+            tm = TendrilMode.Fan; fanSpeed = 0f;
             StartFan();
             Buzz(LC, 0.25f, 0.9f); Sfx("t_ready", handL.position, 0.9f, 1.25f);
             SpawnFX("FX_SoulAbsorb", handL.position, Quaternion.identity, 2);

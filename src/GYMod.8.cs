@@ -9,7 +9,7 @@ public partial class GYMod : MelonLoader.MelonMod
 {
     void LeftTriggerDown()
     {
-        if (tm != TM.Ready) return;
+        if (tm != TendrilMode.Ready) return;
         if (!aimValid) { Buzz(LC, 0.05f, 0.2f); return; }
         shootTarget = aimPoint;
         // A hit without a dynamic rigidbody becomes a grapple anchor rather than a grab.
@@ -18,7 +18,7 @@ public partial class GYMod : MelonLoader.MelonMod
         // The hit point is stored in the body's local space so the tendril follows the body while
         // it moves during the shot.
         if (!shootIsGrapple) { gRb = aimRb; gLocal = gRb.transform.InverseTransformPoint(aimPoint); }
-        tm = TM.Shoot;
+        tm = TendrilMode.Shoot;
         Buzz(LC, 0.06f, 0.5f);
         Sfx("t_shoot", tp[N - 1], 0.9f, UnityEngine.Random.Range(0.94f, 1.08f));
 
@@ -26,8 +26,8 @@ public partial class GYMod : MelonLoader.MelonMod
     void LeftTriggerUp()
     {
         // A hand-grip grab is not ended by the trigger; it ends when the grip is released.
-        if (tm == TM.Grab) { if (!gHand) EndGrab(true); }
-        else if (tm == TM.Grapple || tm == TM.Shoot) { tm = TM.Ready; gRb = null; tStretchT = 1f; Buzz(LC, 0.05f, 0.3f); }
+        if (tm == TendrilMode.Grab) { if (!gHand) EndGrab(true); }
+        else if (tm == TendrilMode.Grapple || tm == TendrilMode.Shoot) { tm = TendrilMode.Ready; gRb = null; tStretchT = 1f; Buzz(LC, 0.05f, 0.3f); }
     }
 
 
@@ -41,7 +41,7 @@ public partial class GYMod : MelonLoader.MelonMod
 
         switch (tm)
         {
-            case TM.Ready:
+            case TendrilMode.Ready:
                 aimValid = AimCast(AimOriginL(), AimDirL(), TRANGE, 0.16f, out var ah);
                 if (aimValid) { aimPoint = ah.point; aimNormal = ah.normal; aimRb = ah.rigidbody != null && !ah.rigidbody.isKinematic ? ah.rigidbody : null; }
                 else { aimPoint = AimOriginL() + AimDirL() * TRANGE; aimNormal = -AimDirL(); aimRb = null; }
@@ -51,17 +51,17 @@ public partial class GYMod : MelonLoader.MelonMod
                 tGlowTarget = 1f;
                 tStretchT = 1f;
                 break;
-            case TM.Shoot:
+            case TendrilMode.Shoot:
                 gShoot += dt;
                 Vector3 sp = shootIsGrapple ? shootTarget : (gRb != null ? gRb.transform.TransformPoint(gLocal) : shootTarget);
                 tStretchT = StretchFor(sp);
-                if (!shootIsGrapple && gRb == null) { tm = TM.Ready; break; }
+                if (!shootIsGrapple && gRb == null) { tm = TendrilMode.Ready; break; }
                 // The shot resolves on reaching the target or after 0.45 s, so a fast-moving body
                 // cannot leave it stuck in flight.
                 if (Vector3.Distance(tp[N - 1], sp) < 0.35f || gShoot > 0.45f) { if (shootIsGrapple) BeginGrapple(sp); else BeginGrab(gRb, sp); }
                 tGlowTarget = 1.6f;
                 break;
-            case TM.Grab:
+            case TendrilMode.Grab:
                 gShoot += dt;
                 if (gRb == null) { EndGrab(false); break; }
                 if (gHand)
@@ -74,11 +74,11 @@ public partial class GYMod : MelonLoader.MelonMod
                 tStretchT = StretchFor(gRb.transform.TransformPoint(gLocal), 0.35f) * 1.03f;
                 tGlowTarget = 1.4f;
                 break;
-            case TM.Grapple:
+            case TendrilMode.Grapple:
                 tStretchT = StretchFor(gpPoint) * 1.02f;
                 tGlowTarget = 1.4f;
                 break;
-            case TM.Fan:
+            case TendrilMode.Fan:
                 fanSpeed = Mathf.MoveTowards(fanSpeed, 26f, dt * 45f);
                 float f0 = fanAng; fanAng += fanSpeed * dt;
                 // Each crossing of a multiple of PI in fanAng fires one haptic tick and one
@@ -111,7 +111,7 @@ public partial class GYMod : MelonLoader.MelonMod
                 break;
         }
         // The shot extends fastest, and retracting (rate 7) is slower than extending (rate 10).
-        float gs = tm == TM.Shoot ? 14f : (tStretchT < tStretch ? 7f : 10f);
+        float gs = tm == TendrilMode.Shoot ? 14f : (tStretchT < tStretch ? 7f : 10f);
         tStretch = Ease(tStretch, tStretchT, gs, dt);
     }
 
@@ -163,7 +163,7 @@ public partial class GYMod : MelonLoader.MelonMod
 
         switch (tm)
         {
-            case TM.Idle:
+            case TendrilMode.Idle:
                 Vector3 ld = AimDirL();
                 // Pointing the hand steeply down (y from -0.55 to -0.9) fades the live pose out,
                 // so the tendril hangs at its rest spot on the forearm.
@@ -181,7 +181,7 @@ public partial class GYMod : MelonLoader.MelonMod
                 tipSoft = 0.6f * liveK;
                 clawOpenT = liveK * (hCand != null ? 1.25f : 0.14f + 0.12f * Mathf.Sin(now * 2.3f));
                 break;
-            case TM.Ready:
+            case TendrilMode.Ready:
                 float br = 1f + 0.07f * Mathf.Sin(now * 2.4f);
                 Vector3 rd = AimDirL();
                 for (int i = 0; i < N; i++)
@@ -205,7 +205,7 @@ public partial class GYMod : MelonLoader.MelonMod
                 }
                 soft = 0.22f; grav = 1.5f; jDamp = 0.95f; clawOpenT = 1f; tipSoft = 0.5f;
                 break;
-            case TM.Shoot:
+            case TendrilMode.Shoot:
                 Vector3 tgt = shootIsGrapple ? shootTarget : (gRb != null ? gRb.transform.TransformPoint(gLocal) : shootTarget);
                 Vector3 seg = tgt - B; float sl = seg.magnitude;
                 Vector3 dir = sl > 1e-4f ? seg / sl : fwd;
@@ -217,9 +217,9 @@ public partial class GYMod : MelonLoader.MelonMod
                 }
                 soft = 0.55f; grav = 0f; jDamp = 0.9f; clawOpenT = 1.2f;
                 break;
-            case TM.Grab:
-            case TM.Grapple:
-                F = tm == TM.Grab ? (gRb != null ? gRb.transform.TransformPoint(gLocal) : tp[N - 1]) : gpPoint;
+            case TendrilMode.Grab:
+            case TendrilMode.Grapple:
+                F = tm == TendrilMode.Grab ? (gRb != null ? gRb.transform.TransformPoint(gLocal) : tp[N - 1]) : gpPoint;
                 isFollow = true;
                 Vector3 bd = F - B;
 
@@ -229,7 +229,7 @@ public partial class GYMod : MelonLoader.MelonMod
                 soft = 0.04f; grav = 5f; jDamp = 0.97f;
                 clawOpenT = -0.4f;
                 break;
-            case TM.Fan:
+            case TendrilMode.Fan:
 
                 Vector3 hp = handL.position + fwd * 0.55f;
                 for (int i = 0; i < N; i++)
@@ -267,7 +267,7 @@ public partial class GYMod : MelonLoader.MelonMod
                 Vector3 v = (tp[i] - tpp[i]) * jDamp;
 
                 tpp[i] = tp[i];
-                Vector3 a = Vector3.down * grav + (tm == TM.Idle ? wind * (i / (float)(N - 1)) : Vector3.zero);
+                Vector3 a = Vector3.down * grav + (tm == TendrilMode.Idle ? wind * (i / (float)(N - 1)) : Vector3.zero);
                 tp[i] += v + a * dt * dt;
                 float ss = soft * (1 - tipSoft * (i / (float)(N - 1)));
                 // The pull toward the target is framerate-independent. ss is the fraction per 60
@@ -292,7 +292,7 @@ public partial class GYMod : MelonLoader.MelonMod
                 }
                 // Body capsules and the floor clamp apply only while idle, when the tendril hangs
                 // near the torso and legs; joints 0 and 1 sit at the shoulder and are left out.
-                if (tm == TM.Idle && hipsB != null)
+                if (tm == TendrilMode.Idle && hipsB != null)
                 {
                     for (int i = 2; i < N; i++)
                     {
@@ -319,7 +319,7 @@ public partial class GYMod : MelonLoader.MelonMod
         }
         clawOpen = Mathf.Lerp(clawOpen, clawOpenT, 1f - Mathf.Exp(-12f * dt));
         // Ready: claws twitch
-        float twitch = tm == TM.Ready ? 5f * Mathf.Sin(now * 4.2f) : 0f;
+        float twitch = tm == TendrilMode.Ready ? 5f * Mathf.Sin(now * 4.2f) : 0f;
 
         for (int i = 0; i < 3; i++) if (claws[i] != null) claws[i].localRotation = Quaternion.AngleAxis(clawOpen * 27f + twitch, clawAx[i]) * clawRest[i];
         TendrilVisuals(fwd);
@@ -327,7 +327,7 @@ public partial class GYMod : MelonLoader.MelonMod
 
     void TendrilVisuals(Vector3 F)
     {
-        bool ready = tm == TM.Ready;
+        bool ready = tm == TendrilMode.Ready;
         SetActive(tAimLine, ready);
         SetActive(tReticle, ready);
         if (ready && tAimLine != null && tReticle != null)
@@ -343,7 +343,7 @@ public partial class GYMod : MelonLoader.MelonMod
             tReticle.transform.localScale = Vector3.one * pulse;
             SetMatColor(tReticle, c);
         }
-        bool fan = tm == TM.Fan;
+        bool fan = tm == TendrilMode.Fan;
         SetActive(tSmear, fan);
         if (fan && tSmear != null)
         {
@@ -420,7 +420,7 @@ public partial class GYMod : MelonLoader.MelonMod
         gJoint.rotationDriveMode = RotationDriveMode.Slerp; gJoint.slerpDrive = rd;
         gHold = Vector3.Distance(rm.physicsRig.leftHand.rb.position, point);
         gShoot = 0f;
-        tm = TM.Grab;
+        tm = TendrilMode.Grab;
         Buzz(LC, 0.12f, 0.8f);
         Sfx("t_grab", tp[N - 1], 1f, 1f);
         SpawnFX("FX_Impact", point, Quaternion.identity, 2f);
@@ -452,7 +452,7 @@ public partial class GYMod : MelonLoader.MelonMod
         }
         gRb = null; gBrain = null;
         // A grab started by hand-grip returns to Idle, while a shot grab returns to Ready.
-        if (tm == TM.Grab) tm = gHand ? TM.Idle : TM.Ready;
+        if (tm == TendrilMode.Grab) tm = gHand ? TendrilMode.Idle : TendrilMode.Ready;
         gHand = false; gExt = 0f;
         tStretchT = 1f;
     }
@@ -461,7 +461,7 @@ public partial class GYMod : MelonLoader.MelonMod
     {
         gpPoint = p;
         gpLen = Vector3.Distance(rm.physicsRig.leftHand.rb.position, p);
-        tm = TM.Grapple;
+        tm = TendrilMode.Grapple;
         Buzz(LC, 0.12f, 0.8f);
         Sfx("t_grab", p, 1f, 1.15f);
         SpawnFX("FX_Impact", p, Quaternion.identity, 2f);

@@ -97,8 +97,8 @@ namespace GraveyardMod
             public float[] curl = new float[4];
         }
 
-        enum RS { Follow, Swoop, Arc, Skid, Present, Joy, Sad, TakeOff, Return, Climb, Throw, Coast, Dive, Glide }
-        enum TM { Idle, Ready, Shoot, Grab, Grapple, Fan }
+        enum ReemState { Follow, Swoop, Arc, Skid, Present, Joy, Sad, TakeOff, Return, Climb, Throw, Coast, Dive, Glide }
+        enum TendrilMode { Idle, Ready, Shoot, Grab, Grapple, Fan }
 
         readonly Quaternion[] tlRest = new Quaternion[4];
         readonly Vector3[] tlDir = new Vector3[4];
@@ -122,7 +122,7 @@ namespace GraveyardMod
         readonly Vector3[] colP = new Vector3[7], colV = new Vector3[7];
         readonly float[] colLen = new float[7];
 
-        readonly Dictionary<string, Transform> B = new Dictionary<string, Transform>();
+        readonly Dictionary<string, Transform> boneByName = new Dictionary<string, Transform>();
         readonly List<GameObject> spawned = new List<GameObject>();
         float lastPostLate = -10f;
         readonly Dictionary<string, float> errT = new Dictionary<string, float>();
@@ -190,7 +190,7 @@ namespace GraveyardMod
         {
             if (foreL == null || handL == null) return;
             Vector3 dir = (handL.position - foreL.position).normalized;
-            if (tm == TM.Grab && gAnchorRb != null)
+            if (tm == TendrilMode.Grab && gAnchorRb != null)
             {
                 Vector3 hand = rm.physicsRig.leftHand.rb.position;
                 Vector3 aim = AimDirL();
@@ -241,7 +241,7 @@ namespace GraveyardMod
                 // step.
                 return;
             }
-            if (tm == TM.Grapple)
+            if (tm == TendrilMode.Grapple)
             {
                 Rigidbody handRb = rm.physicsRig.leftHand.rb;
                 Rigidbody pelvis = rm.physicsRig.torso.rbPelvis;
@@ -269,7 +269,7 @@ namespace GraveyardMod
                         if (rb != null && !rb.isKinematic) rb.AddForce(acc, ForceMode.Acceleration);
                 }
             }
-            else if (tm == TM.Fan && shieldRb != null)
+            else if (tm == TendrilMode.Fan && shieldRb != null)
             {
                 Vector3 center = handL.position + dir * 0.55f;
                 shieldRb.MovePosition(center);

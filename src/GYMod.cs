@@ -53,10 +53,10 @@ namespace GraveyardMod
         const string RECDIR=@"D:\BonelabMods\captures"; const int RW=400, RH=400;
         GameObject recCamGO; Camera recCam; RenderTexture recRT; Texture2D recTex;
         string recPending; int recIdx, recReem, recTend; bool recBroken;
-        bool recBody; TM recLastTm;
+        bool recBody; TendrilMode recLastTm;
         float recTendUntil, recTendNext, recReemNext;
         float recWornT;
-        RS rs; float rsT; bool reemReady;
+        ReemState rs; float rsT; bool reemReady;
         // rig bones
         const int R_ROOT=0,R_BODY=1,R_NECK=2,R_HEAD=3,R_HALO=4,
                   R_UAR=5,R_FAR=6,R_UAL=7,R_FAL=8,
@@ -111,9 +111,9 @@ namespace GraveyardMod
         Quaternion carryRel;
         float tTailP, cTailP, tailPh, tlX, tlY, tlXV, tlYV;
         Vector3 rLv;
-        // traction
+        // tendrils
         const int DN=2;
-        TM tm, tmBeforeFan;
+        TendrilMode tm, tmBeforeFan;
         Transform foreL, handL;
         float clawOpen, clawOpenT;
         GameObject tReticle, tAimLine, tTrail, tSmear;
@@ -465,8 +465,8 @@ namespace GraveyardMod
         }
         Transform Bn(string n)
         {
-            // Returns null when the name is not in B; every caller checks for this.
-            return B.TryGetValue(n,out Transform t)?t:null;
+            // Returns null when the name is not in boneByName; every caller checks for this.
+            return boneByName.TryGetValue(n,out Transform t)?t:null;
         }
         static bool IsGraveyard(Avatar av)
         {
