@@ -386,10 +386,9 @@ namespace GraveyardMod
                 // release time only ever moves later, and an existing open-ended hold is treated
                 // as 0 so a timed call can shorten it.
                 rec.until = seconds <= 0f ? float.MaxValue : Mathf.Max(rec.until == float.MaxValue ? 0f : rec.until, now + seconds);
-                int all = 0;
                 // Weight 0 on every muscle hands the whole body to physics until UpdateRagdolls
                 // restores it.
-                pm.SetMuscleWeightsRecursive(all, 0f, 0f, 1f, 0f);
+                pm.SetMuscleWeightsRecursive(0, 0f, 0f, 1f, 0f);
             }
             catch (Exception e) { Err("Ragdoll", e); }
         }
@@ -410,11 +409,10 @@ namespace GraveyardMod
                 {
                     if (!Dead(r.b))
                     {
-                        int all = 0;
                         // Restores the muscle weight and damper captured when the ragdoll first
                         // started; a stored weight of 0 or less is replaced by 1 so the NPC does
                         // not stay limp.
-                        r.b.puppetMaster.SetMuscleWeightsRecursive(all, r.mw <= 0f ? 1f : r.mw, 1f, 1f, r.damp);
+                        r.b.puppetMaster.SetMuscleWeightsRecursive(0, r.mw <= 0f ? 1f : r.mw, 1f, 1f, r.damp);
                     }
                 }
                 catch { }
@@ -545,12 +543,11 @@ namespace GraveyardMod
             {
                 var nm = r.gameObject.name;
                 if (nm == "Reem") continue;
-                var mr = (Renderer)r;
-                matR.Add(mr);
+                matR.Add(r);
                 // Shared materials are saved before .materials is read, because that read creates
                 // per-renderer copies; the saved originals allow a restore later.
-                matOrig.Add(mr.sharedMaterials);
-                var ms = mr.materials;
+                matOrig.Add(r.sharedMaterials);
+                var ms = r.materials;
                 bool tRend = nm.StartsWith("LeftArm_Tendrils");
                 for (int i = 0; i < ms.Length; i++)
                 {
