@@ -325,7 +325,7 @@ public partial class GYMod : MelonLoader.MelonMod
         TendrilVisuals(fwd);
     }
 
-    void TendrilVisuals(Vector3 F)
+    void TendrilVisuals(Vector3 fwd)
     {
         bool ready = tm == TendrilMode.Ready;
         SetActive(tAimLine, ready);
@@ -347,9 +347,9 @@ public partial class GYMod : MelonLoader.MelonMod
         SetActive(tSmear, fan);
         if (fan && tSmear != null)
         {
-            Vector3 hp = handL.position + F * 0.55f;
+            Vector3 hp = handL.position + fwd * 0.55f;
             tSmear.transform.position = hp;
-            tSmear.transform.rotation = Quaternion.LookRotation(F) * Quaternion.Euler(0, 0, -fanAng * Mathf.Rad2Deg);
+            tSmear.transform.rotation = Quaternion.LookRotation(fwd) * Quaternion.Euler(0, 0, -fanAng * Mathf.Rad2Deg);
             // The smear radius tracks the combined length of the blade segments and grows to full
             // size as fanSpeed reaches 18.
             float r = (tCur[2] + tCur[3] + tCur[4] + tCur[5]) * 2.1f * Mathf.Clamp01(fanSpeed / 18f);
